@@ -1,4 +1,3 @@
-using torneTec.SetupGen.AppContext;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -70,7 +69,7 @@ namespace torneTec.SetupGen.Helpers.Logging
                                        "${callsite}:${literal:text=\t;} ${message}";
 
                 loggingTarget.FileName = "${tempdir}/torneTecInstaller/torneTecInstaller.log";
-                loggingTarget.Encoding = "utf-8";
+                loggingTarget.Encoding = Encoding.GetEncoding("utf-8");
 
                 // Configuration of the rules on where to log
 
@@ -78,7 +77,7 @@ namespace torneTec.SetupGen.Helpers.Logging
                 config.LoggingRules.Add(rule);
 
                 // Ensure the logging to file name
-                LogFileName = loggingTarget.FileName;
+                LogFileName = loggingTarget.FileName.Render(LogEventInfo.CreateNullEvent());
 
                 // Console logging
                 ConsoleTarget consoleTarget = new ConsoleTarget();
@@ -102,7 +101,7 @@ namespace torneTec.SetupGen.Helpers.Logging
 
                 if (null != fileTarget)   // Ensure the logging to file name
                 {
-                    LogFileName = fileTarget.FileName;
+                    LogFileName = fileTarget.FileName.Render(LogEventInfo.CreateNullEvent());
                 }
             }
 
@@ -227,7 +226,7 @@ namespace torneTec.SetupGen.Helpers.Logging
             {
                 try
                 {
-                    oldFileName = ((FileTarget)existingLogFileTarget).FileName;
+                    oldFileName = ((FileTarget)existingLogFileTarget).FileName.Render(LogEventInfo.CreateNullEvent());
                     ((FileTarget)existingLogFileTarget).FileName = fileName;
 
                     redirectingWasSuccessful = true;
