@@ -35,9 +35,19 @@ namespace torneTec.SetupGen.PatchInstaller
         /// does not change them. If a key is missing from every resource set, the property returns
         /// null.
         /// </summary>
-        private static string unhandledExceptionShortMsg = PatchInstaller.UserInterface.Forms.Properties.Resources.PatchInstaller_Main_UnhandledExceptionShortMsg;
-        private static string unhandledErrorShortMsg = PatchInstaller.UserInterface.Forms.Properties.Resources.PatchInstaller_Main_UnhandledErrorShortMsg;
-        private static string unhandledErrorLongMsg = PatchInstaller.UserInterface.Forms.Properties.Resources.PatchInstaller_Main_UnhandledErrorLongMsg;
+        private static string unhandledExceptionShortMsg = UserInterface.Forms.Properties.Resources.PatchInstaller_Main_UnhandledExceptionShortMsg;
+        private static string unhandledErrorShortMsg = UserInterface.Forms.Properties.Resources.PatchInstaller_Main_UnhandledErrorShortMsg;
+        private static string unhandledErrorLongMsg = UserInterface.Forms.Properties.Resources.PatchInstaller_Main_UnhandledErrorLongMsg;
+        #endregion
+
+        #region Patch archive
+        /// <summary>
+        /// Separator between the installer's own bytes and the self-extracting archive appended to
+        /// it in a patch package. The bytes are made from a string at run time, so the built
+        /// executable holds them only in UTF-16 form and the search never stops inside itself.
+        /// </summary>
+        public static readonly byte[] PatchArchiveSelfExtractingArchivePrefix =
+            System.Text.Encoding.ASCII.GetBytes("#torneTecPatchArchive:SelfExtractingArchive#");
         #endregion
 
         #region Constant Error codes

@@ -194,6 +194,10 @@ namespace torneTec.SetupGen.PatchInstaller
                             Application.EnableVisualStyles();
                             Application.SetCompatibleTextRenderingDefault(false);
 
+                            // Errors that no caller catches are reported in the internal error dialog
+                            Application.ThreadException += new ThreadExceptionEventHandler(OnUnhandledThreadException);
+                            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
+
                             Log.Logger.Info("Operating System is: \"{0}\"", OsInfo.GetOSString());
 
                             Log.Logger.Info("EnvironmentVariables for this process: ");
@@ -460,6 +464,27 @@ namespace torneTec.SetupGen.PatchInstaller
                     return -1;
                 }
             }
+        }
+
+        /// <summary>
+        /// Reports an exception that escaped a window's message loop.
+        /// </summary>
+        private static void OnUnhandledThreadException(object sender, ThreadExceptionEventArgs e)
+        {
+            PatchInstaller.MainResultError = true;
+            InternalErrorDialog.ShowInternalErrorDialog(Constants.UnhandledExceptionShortMsg,
+                Constants.UnhandledErrorLongMsg + Environment.NewLine + Environment.NewLine + e.Exception.Message);
+        }
+
+        /// <summary>
+        /// Reports an error that escaped any other thread.
+        /// </summary>
+        private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
+        {
+            PatchInstaller.MainResultError = true;
+            Exception ex = e.ExceptionObject as Exception;
+            InternalErrorDialog.ShowInternalErrorDialog(null != ex ? Constants.UnhandledExceptionShortMsg : Constants.UnhandledErrorShortMsg,
+                Constants.UnhandledErrorLongMsg + Environment.NewLine + Environment.NewLine + (null != ex ? ex.Message : String.Empty));
         }
 
         /// <summary>
@@ -2841,11 +2866,9 @@ namespace torneTec.SetupGen.PatchInstaller
             WindowsIdentity windowsIdentity = WindowsIdentity.GetCurrent();
             WindowsPrincipal principal = new WindowsPrincipal(windowsIdentity);
 
-            SecurityIdentifier administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-            SecurityIdentifier operatorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinSystemOperatorsSid, null);
             // Members of either Administrators or System Operators pass. Without a GUI the refusal
             // is not logged here.
-            if (!principal.IsInRole(administratorsSid) && !principal.IsInRole(operatorsSid))
+            if (!principal.IsInRole(WindowsBuiltInRole.Administrator) && !principal.IsInRole(WindowsBuiltInRole.SystemOperator))
             {
                 if (!Options.ClOptions.NoGui)
                 {

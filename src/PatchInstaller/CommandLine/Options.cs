@@ -6,6 +6,7 @@ using torneTec.SetupGen.Helpers.Logging;
 using torneTec.SetupGen.PatchInstaller.UserInterface.Forms.Properties;
 using System.Text.RegularExpressions;
 using torneTec.SetupGen.Helpers;
+using Console = System.Console;
 
 namespace torneTec.SetupGen.PatchInstaller.CommandLine
 {

@@ -263,7 +263,7 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface.Forms.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to  &quot;clx.exe&quot; &quot;ClxFront.exe&quot; &quot;CockpitDisplay.exe&quot; &quot;bsphost.exe&quot; &quot;CcpServer.exe&quot; &quot;ControlDeskRtSetup.exe&quot; &quot;dscfckernel.exe&quot; &quot;dscfcnnserver.exe&quot; &quot;dscfcrnserver.exe&quot; &quot;dscfctrlrudp.exe&quot; &quot;tornetec_port_manager.exe&quot; &quot;tornetec_tlsp.exe&quot; &quot;eImageProcessor.exe&quot; &quot;esdServer.exe&quot; &quot;ESDRT.exe&quot; &quot;hsfpo.exe&quot; &quot;camicp.exe&quot; &quot;ICPServer.exe&quot; &quot;n_psx_csl.exe&quot; &quot;Observer.exe&quot; &quot;probe33x.exe&quot; &quot;psx_crs.exe&quot; &quot;psx_main.exe&quot; &quot;psx_measure.exe&quot; &quot;pxeserver.exe&quot; &quot;RcpHil_PProx.exe&quot; &quot;RcpHil_PXOrx.exe&quot; &quot;RcpHil_PXOtx.exe&quot; &quot;RcpHil_PXPrx.exe&quot; &quot;RcpHil_Server.exe&quot; &quot;RcpHil_SIC.exe&quot; &quot;s [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to the XML list of the executables that must not run during the setup.
         /// </summary>
         public static string ExecutableList {
             get {
@@ -449,7 +449,7 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface.Forms.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The patch cannot be sucessfully installed or uninstalled..
+        ///   Looks up a localized string similar to the XML schema of PatchDescription.xml.
         /// </summary>
         public static string PatchDescription {
             get {
