@@ -286,10 +286,10 @@ namespace torneTec.SetupGen.Helpers.Arp
 
                 try
                 {
-                    // The catch relies on the RegistryData constructor throwing FormatException
-                    // for non-numeric DWORD text. The name is removed only after Add succeeds, so
+                    // The catch relies on int.Parse throwing FormatException for non-numeric
+                    // DWORD text. The name is removed only after Add succeeds, so
                     // a failed value stays for the string fallback.
-                    Values.Add(name, new RegistryData(Microsoft.Win32.RegistryValueKind.DWord, trueFalseOrNumber));
+                    Values.Add(name, new RegistryData(Microsoft.Win32.RegistryValueKind.DWord, int.Parse(trueFalseOrNumber)));
                     values.Remove(name);
                 }
                 catch (FormatException)

@@ -288,7 +288,7 @@ namespace torneTec.SetupGen.Helpers.Arp
 
                                 // RegKeyExists is cleared only when the exact key was deleted.
                                 // Deleting other prefix matches does not change it.
-                                if (key_string == ArpRegistryKeyName)
+                                if (string.Equals(key_string, ArpRegistryKeyName, StringComparison.OrdinalIgnoreCase))
                                 {
                                     // Now this key does not exist anymore
                                     RegKeyExists = false;

@@ -264,9 +264,9 @@ namespace torneTec.SetupGen.Helpers.Arp
                         string subkey = subkeys[idx];
                         try
                         {
-                            // The prefix test is ordinal and case-sensitive; the rest of the key
+                            // The prefix test ignores case, as the registry does; the rest of the key
                             // name is taken as the patch version.
-                            if (subkey.StartsWith(mainProductArpEntry.ArpRegistryKeyName) && subkey != mainProductArpEntry.ArpRegistryKeyName)
+                            if (subkey.StartsWith(mainProductArpEntry.ArpRegistryKeyName, StringComparison.OrdinalIgnoreCase) && !string.Equals(subkey, mainProductArpEntry.ArpRegistryKeyName, StringComparison.OrdinalIgnoreCase))
                             {
                                 string patchVersion = subkey.Substring(mainProductArpEntry.ArpRegistryKeyName.Length);
                                 ArpPatchEntry patch = new ArpPatchEntry(mainProductArpEntry.ArpRegistryKeyName, patchVersion);
