@@ -88,7 +88,7 @@ namespace torneTec.SetupGen.Helpers
             try
             {
                 //Check if the key exists
-                RegistryKey rebootKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\torneTec\\_PendingReboot", false);
+                RegistryKey rebootKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\torneTec\_PendingReboot", false);
                 if (rebootKey != null)
                 {
                     rebootRequired = true;
@@ -143,7 +143,7 @@ namespace torneTec.SetupGen.Helpers
             try
             {
                 //Check if the key exists
-                RegistryKey rebootKey = Registry.LocalMachine.OpenSubKey(@"System\\CurrentControlSet\\Control\\Session Manager", false);
+                RegistryKey rebootKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager", false);
                 if (rebootKey != null)
                 {
                     string[] valueNames = rebootKey.GetValueNames();

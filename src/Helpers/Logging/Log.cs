@@ -228,6 +228,7 @@ namespace torneTec.SetupGen.Helpers.Logging
                 {
                     oldFileName = ((FileTarget)existingLogFileTarget).FileName.Render(LogEventInfo.CreateNullEvent());
                     ((FileTarget)existingLogFileTarget).FileName = fileName;
+                    LogFileName = fileName;
 
                     redirectingWasSuccessful = true;
                 }

@@ -26,13 +26,14 @@ namespace torneTec.SetupGen.Helpers.Parser
                     string equationSign = "=";
                     string quatationMark = "\"";
                     String strToSearch = requestedProperty + equationSign;
+                    if (0 > strToParse.IndexOf(strToSearch)) return info;
                     Int32 startOfRequestedProperty = strToParse.IndexOf(strToSearch) + requestedProperty.Length;
                     String nextSigns = strToParse.Substring(startOfRequestedProperty + equationSign.Length, 1);
                     if (nextSigns.Equals(quatationMark))
                     {
                         //get value between quatation marks
                         Int32 startPosRequestedValue = startOfRequestedProperty + equationSign.Length + quatationMark.Length;
-                        Int32 endPosRequestedValue   = strToParse.IndexOf(quatationMark, startPosRequestedValue + 1);
+                        Int32 endPosRequestedValue   = strToParse.IndexOf(quatationMark, startPosRequestedValue);
                         info = strToParse.Substring(startPosRequestedValue, endPosRequestedValue - startPosRequestedValue);
                     }
                     else
@@ -40,6 +41,7 @@ namespace torneTec.SetupGen.Helpers.Parser
                         //word begins immediatly. Find next space
                         Int32 startPosRequestedValue = startOfRequestedProperty + equationSign.Length;
                         Int32 endPosRequestedValue   = strToParse.IndexOf(" ", startPosRequestedValue + 1);
+                        if (0 > endPosRequestedValue) endPosRequestedValue = strToParse.Length;
                         info = strToParse.Substring(startPosRequestedValue, endPosRequestedValue - startPosRequestedValue);
                     }
                     char[] charsToTrim = { '"' };
