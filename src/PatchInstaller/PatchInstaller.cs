@@ -469,7 +469,7 @@ namespace torneTec.SetupGen.PatchInstaller
         /// <summary>
         /// Reports an exception that escaped a window's message loop.
         /// </summary>
-        private static void OnUnhandledThreadException(object sender, ThreadExceptionEventArgs e)
+        internal static void OnUnhandledThreadException(object sender, ThreadExceptionEventArgs e)
         {
             PatchInstaller.MainResultError = true;
             InternalErrorDialog.ShowInternalErrorDialog(Constants.UnhandledExceptionShortMsg,
@@ -479,7 +479,7 @@ namespace torneTec.SetupGen.PatchInstaller
         /// <summary>
         /// Reports an error that escaped any other thread.
         /// </summary>
-        private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
+        internal static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             PatchInstaller.MainResultError = true;
             Exception ex = e.ExceptionObject as Exception;
@@ -629,7 +629,7 @@ namespace torneTec.SetupGen.PatchInstaller
             if (listGUIlessrunningExe != null && (listGUIlessrunningExe.Count > 0))
             {
                 Log.Logger.Info("Terminate the following NoGui processes: {0}", listGUIlessrunningExe.ToString());
-                RunningPrograms.KillProceses(listGUIlessrunningExe);
+                RunningPrograms.KillProceses(listGUIlessrunningExe.Select(exe => exe + ".exe").ToList());
             }
             // ============== STEP 3 End ============== 
             Log.Logger.Info("Checking running processes finished.");

@@ -7,7 +7,7 @@ namespace torneTec.SetupGen.Helpers.Logging
     public static class Constants
     {
         public const string LogToConsoleConfigTargetName = "Console"; //Target name must be the same as the Name attribute in the file "torneTecInstaller.log.config"
-        public const string LogToConsoleConfigLayout = @"${date:format=HH\:MM\:ss} ${level:uppercase=true:padding=-5:fixedLength=true} ${callsite}: ${message}";
+        public const string LogToConsoleConfigLayout = @"${date:format=HH\:mm\:ss} ${level:uppercase=true:padding=-5:fixedLength=true} ${callsite}: ${message}";
         public static readonly LogLevel LogToConsoleConfigMinLevel = LogLevel.Error;
 
         public const string LogToFileConfigTargetName = "LogToFile"; //Target name must be the same as the Name attribute in the file "torneTecInstaller.log.config"

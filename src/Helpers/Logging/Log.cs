@@ -84,7 +84,7 @@ namespace torneTec.SetupGen.Helpers.Logging
                 config.AddTarget("Console", consoleTarget);
 
                 consoleTarget.Name = "Console";
-                consoleTarget.Layout = "${date:format=HH\\:MM\\:ss} " +
+                consoleTarget.Layout = "${date:format=HH\\:mm\\:ss} " +
                                        "${level:uppercase=true:padding=-5:fixedLength=true} " +
                                        "${callsite}: ${message}";
                 consoleTarget.Error = true;

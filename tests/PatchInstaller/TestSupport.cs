@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace torneTec.SetupGen.Tests.PatchInstaller
+{
+    /// <summary>
+    /// Runs code in a new application domain, so the program's static state (parsed options,
+    /// result flags) starts fresh for each case.
+    /// </summary>
+    internal static class Isolated
+    {
+        public static object Run(CrossAppDomainDelegate action, params object[] args)
+        {
+            AppDomain domain = AppDomain.CreateDomain("isolated", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("args", args);
+            domain.DoCallBack(action);
+            return domain.GetData("result");
+        }
+
+        /// <summary>
+        /// The arguments given to Run; the program's console output in this domain is dropped.
+        /// </summary>
+        public static object[] Args
+        {
+            get
+            {
+                Console.SetOut(TextWriter.Null);
+                Console.SetError(TextWriter.Null);
+                return (object[])AppDomain.CurrentDomain.GetData("args");
+            }
+        }
+
+        public static void Return(object result)
+        {
+            AppDomain.CurrentDomain.SetData("result", result);
+        }
+    }
+
+    /// <summary>
+    /// Starts PatchInstaller.exe (or a copy of it) with mono, as a user does.
+    /// </summary>
+    internal static class ProgramRun
+    {
+        public static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PatchInstaller.exe");
+
+        public static int Run(string exe, out string output, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.WorkingDirectory = Path.GetDirectoryName(exe);
+            using (Process process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                output = process.StandardOutput.ReadToEnd() + error.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Answers the program's dialogs and message boxes from a second thread, as a user would.
+    /// </summary>
+    internal static class UserAnswers
+    {
+        /// <summary>
+        /// Waits for the next open form whose type name is given (e.g. "MessageBoxForm"), calls
+        /// answer on its own thread and returns what answer returned.
+        /// </summary>
+        public static System.Threading.Tasks.Task<string> When(string formTypeName, Func<Form, string> answer)
+        {
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                while (true)
+                {
+                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == formTypeName && f.Visible && !f.Disposing);
+                    if (null != form)
+                    {
+                        return (string)form.Invoke(new Func<string>(() => answer(form)));
+                    }
+                    Thread.Sleep(50);
+                }
+            });
+        }
+    }
+}
