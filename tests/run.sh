@@ -5,5 +5,6 @@ cd "$(dirname "$0")/.."
 dotnet build PatchInstaller.slnx -nologo -v q
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$(mktemp -d)}"
+export MSI_STANDIN_DIR="${MSI_STANDIN_DIR:-$(mktemp -d)}"
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/bin/Debug/net48/torneTec.SetupGen.Tests.dll -noshadow "$@"
