@@ -152,7 +152,7 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                     Log.Logger.Trace("Call FinalReleaseComObject");
 
                     // Drops all runtime references to the COM object at once rather than one.
-                    result = Marshal.FinalReleaseComObject(this.m_MsInstaller);
+                    result = Marshal.IsComObject(this.m_MsInstaller) ? Marshal.FinalReleaseComObject(this.m_MsInstaller) : 0;
 
                     Log.Logger.Trace("FinalReleaseComObject returns {0}.", result);
                 }
@@ -316,14 +316,14 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                 // Release the COM object to avoid memory leaks
                 if (null != tableRecord)
                 {
-                    Marshal.FinalReleaseComObject(tableRecord);
+                    if (Marshal.IsComObject(tableRecord)) Marshal.FinalReleaseComObject(tableRecord);
                     tableRecord = null;
                 }
                 // close the view
                 if (null != selectView)
                 {
                     selectView.Close();
-                    Marshal.FinalReleaseComObject(selectView);
+                    if (Marshal.IsComObject(selectView)) Marshal.FinalReleaseComObject(selectView);
                     selectView = null;
                 }
             }
@@ -380,19 +380,19 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                 // Release the COM objects to avoid memory leaks
                 if (null != columnsNamesRecord)
                 {
-                    Marshal.FinalReleaseComObject(columnsNamesRecord);
+                    if (Marshal.IsComObject(columnsNamesRecord)) Marshal.FinalReleaseComObject(columnsNamesRecord);
                     columnsNamesRecord = null;
                 }
                 if (null != columnsTypesRecord)
                 {
-                    Marshal.FinalReleaseComObject(columnsTypesRecord);
+                    if (Marshal.IsComObject(columnsTypesRecord)) Marshal.FinalReleaseComObject(columnsTypesRecord);
                     columnsTypesRecord = null;
                 }
                 // close the view
                 if (null != checkView)
                 {
                     checkView.Close();
-                    Marshal.FinalReleaseComObject(checkView);
+                    if (Marshal.IsComObject(checkView)) Marshal.FinalReleaseComObject(checkView);
                     checkView = null;
                 }
             }
@@ -463,14 +463,14 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                 // Release the COM object to avoid memory leaks
                 if (null != tableRecord)
                 {
-                    Marshal.FinalReleaseComObject(tableRecord);
+                    if (Marshal.IsComObject(tableRecord)) Marshal.FinalReleaseComObject(tableRecord);
                     tableRecord = null;
                 }
                 // close the view
                 if (null != selectView)
                 {
                     selectView.Close();
-                    Marshal.FinalReleaseComObject(selectView);
+                    if (Marshal.IsComObject(selectView)) Marshal.FinalReleaseComObject(selectView);
                     selectView = null;
                 }
             }
@@ -543,14 +543,14 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                 // Release the COM object to avoid memory leaks
                 if (null != tableRecord)
                 {
-                    Marshal.FinalReleaseComObject(tableRecord);
+                    if (Marshal.IsComObject(tableRecord)) Marshal.FinalReleaseComObject(tableRecord);
                     tableRecord = null;
                 }
                 // close the view
                 if (null != selectView)
                 {
                     selectView.Close();
-                    Marshal.FinalReleaseComObject(selectView);
+                    if (Marshal.IsComObject(selectView)) Marshal.FinalReleaseComObject(selectView);
                     selectView = null;
                 }
             }
@@ -578,7 +578,7 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                 // Commit runs before the database object is released. The finally clears state
                 // even if Commit throws, so the object counts as disposed either way.
                 this.MsInstallerDatabase.Commit();
-                Marshal.FinalReleaseComObject(this.m_MsInstallerDatabase);
+                if (Marshal.IsComObject(this.m_MsInstallerDatabase)) Marshal.FinalReleaseComObject(this.m_MsInstallerDatabase);
             }
             finally
             {

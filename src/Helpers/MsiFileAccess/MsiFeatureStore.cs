@@ -307,7 +307,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
             {
                 // FinalReleaseComObject drops every runtime-callable-wrapper reference at once, so
                 // the package handle is freed now rather than at garbage collection.
-                int cnt = System.Runtime.InteropServices.Marshal.FinalReleaseComObject(session);
+                int cnt = System.Runtime.InteropServices.Marshal.IsComObject(session) ? System.Runtime.InteropServices.Marshal.FinalReleaseComObject(session) : 0;
                 Log.Logger.Trace("FinalReleaseComObject returns {0}.", cnt);
             }
             catch (Exception ex)
