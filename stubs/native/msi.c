@@ -138,12 +138,36 @@ static void lock_state(void)
     g_free(text);
 }
 
+static gboolean installed(const char *product);
+static int transaction_owner(void);
+
+/* Deletes the cached packages (packages/<product code>.msi) of products no longer installed. */
+static void prune_packages(void)
+{
+    char *folder = standin_state_file("packages");
+    GDir *dir = g_dir_open(folder, 0, NULL);
+    for (const char *name; dir && (name = g_dir_read_name(dir));) {
+        char *product = g_strndup(name, strcspn(name, ".")), *path = g_build_filename(folder, name, NULL);
+        if (!installed(product))
+            unlink(path);
+        g_free(product);
+        g_free(path);
+    }
+    if (dir)
+        g_dir_close(dir);
+    g_free(folder);
+}
+
+/* Saves the state when asked and drops the lock. Outside a transaction, packages of removed
+   products go at once; within one, at its end, as a rollback brings them back. */
 static guint unlock_state(gboolean save, guint rc)
 {
     if (save) {
         char *text = state_text();
         write_file("state.txt", text);
         g_free(text);
+        if (!transaction_owner())
+            prune_packages();
     }
     if (lock_fd >= 0)
         close(lock_fd);
@@ -200,8 +224,10 @@ static gboolean busy(void)
 
 static LibmsiDatabase *open_package(const char *path)
 {
-    LibmsiDatabase *db = path ? libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
-    if (!db && path)
+    if (!path || !g_file_test(path, G_FILE_TEST_IS_REGULAR))
+        return NULL;
+    LibmsiDatabase *db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
+    if (!db)
         db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY | LIBMSI_DB_FLAGS_PATCH, NULL, NULL);
     return db;
 }
@@ -291,14 +317,6 @@ static guint done(char **pairs)
 {
     const char *reboot = command_value(pairs, "REBOOT");
     return reboot && (reboot[0] == 'F' || reboot[0] == 'f') ? ERROR_SUCCESS_REBOOT_REQUIRED : ERROR_SUCCESS;
-}
-
-static void remove_product(const char *product)
-{
-    const char *cached = get(product, "LocalPackage");
-    if (cached)
-        unlink(cached);
-    set(product, NULL, NULL);
 }
 
 /* Records what MsiGetProductInfo returns for a product from its package and command line.
@@ -433,13 +451,13 @@ guint MsiEndTransaction(unsigned long commit)
     if (transaction_owner() == getpid()) {
         char *snapshot = read_file("transaction.rollback");
         if (!commit)
-            write_file("state.txt", snapshot);
+            state_read(snapshot);
         g_free(snapshot);
         write_file("transaction.rollback", NULL);
         write_file("transaction", NULL);
         rc = ERROR_SUCCESS;
     }
-    unlock_state(FALSE, rc);
+    unlock_state(rc == ERROR_SUCCESS, rc);
     trace("MsiEndTransaction(%s) returned %u", commit ? "commit" : "rollback", rc);
     return rc;
 }
@@ -459,7 +477,7 @@ guint MsiInstallProductW(const uint16_t *package_path, const uint16_t *command_l
     const char *remove = command_value(pairs, "REMOVE");
     if (product && remove && !g_ascii_strcasecmp(remove, "ALL")) {
         rc = installed(product) ? rc : ERROR_UNKNOWN_PRODUCT;
-        remove_product(product);
+        set(product, NULL, NULL);
     } else if (product) {
         set(product, "State", "5");
         record_product(db, product, package, pairs);
@@ -507,7 +525,7 @@ guint MsiConfigureProductExW(const uint16_t *product_code, int level, int instal
     const char *remove = command_value(pairs, "REMOVE");
     if (rc == ERROR_SUCCESS || rc == ERROR_SUCCESS_REBOOT_REQUIRED) {
         if (install_state == INSTALLSTATE_ABSENT || (remove && !g_ascii_strcasecmp(remove, "ALL"))) {
-            remove_product(product);
+            set(product, NULL, NULL);
         } else {
             set(product, "State", install_state == INSTALLSTATE_ADVERTISED ? "1" : "5");
             for (char **p = pairs; p[0]; p += 2)

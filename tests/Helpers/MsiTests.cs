@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using torneTec.SetupGen.Helpers;
 using Xunit;
 
@@ -17,8 +16,10 @@ namespace torneTec.SetupGen.Tests.Helpers
             Assert.Equal(0, version.MinorVersion);
         }
 
-        [Fact]
-        public void PatchCommittedInTransaction_StaysApplied_AndIsLogged()
+        [Theory]
+        [InlineData(true, 0u)]
+        [InlineData(false, 1647u)] // ERROR_UNKNOWN_PATCH: not applied to the product
+        public void PatchInTransaction_StaysOnlyWhenCommitted_AndIsLogged(bool commit, uint removalResult)
         {
             using (StandInScratch scratch = new StandInScratch())
             {
@@ -27,30 +28,13 @@ namespace torneTec.SetupGen.Tests.Helpers
                 string product = scratch.InstallProduct();
                 bool rebootNeeded;
                 uint transaction;
-                Assert.Equal(0u, Msi.BeginTransaction("commit", out transaction));
+                Assert.Equal(0u, Msi.BeginTransaction("test", out transaction));
                 Assert.Equal(0u, Msi.InstallPatch(scratch.Patch(patchCode), product, "", out rebootNeeded));
-                Assert.Equal(0u, Msi.EndTransaction(true, out rebootNeeded));
-                Assert.Equal(0u, Msi.UninstallPatch(patchCode, product, out rebootNeeded));
+                Assert.Equal(0u, Msi.EndTransaction(commit, out rebootNeeded));
+                Assert.Equal(removalResult, Msi.UninstallPatch(patchCode, product, out rebootNeeded));
 
                 string logFolder = Path.Combine(Path.GetTempPath(), "torneTecInstallerUpdate");
                 Assert.Contains(Directory.GetFiles(logFolder, "MSI_*.log"), log => File.ReadAllText(log).Contains(patchCode));
-            }
-        }
-
-        [Fact]
-        public void PatchRolledBack_IsNotApplied()
-        {
-            using (StandInScratch scratch = new StandInScratch())
-            {
-                string patchCode = Guid.NewGuid().ToString("B").ToUpperInvariant();
-                string product = scratch.InstallProduct();
-                bool rebootNeeded;
-                uint transaction;
-                Assert.Equal(0u, Msi.BeginTransaction("rollback", out transaction));
-                Assert.Equal(0u, Msi.InstallPatch(scratch.Patch(patchCode), product, "", out rebootNeeded));
-                Assert.Equal(0u, Msi.EndTransaction(false, out rebootNeeded));
-                // 1647: the update is not applied to this product
-                Assert.Equal(1647u, Msi.UninstallPatch(patchCode, product, out rebootNeeded));
             }
         }
 
