@@ -43,6 +43,7 @@ typedef struct { char *product, *name, *value; } Entry;
 
 static GArray *state;           /* of Entry, loaded from state.txt under the lock */
 static int lock_fd = -1;
+static GMutex lock_mutex;       /* the threads of this process, as flock serves processes */
 static FILE *log_file;
 static int ui_level = 1;        /* INSTALLUILEVEL_DEFAULT */
 static void *ui_owner;
@@ -125,21 +126,33 @@ static void write_file(const char *name, const char *text)
     g_free(path);
 }
 
+static int transaction_owner(void);
+
 /* Takes the state lock and loads the state; every call that reads or changes it starts here. */
 static void lock_state(void)
 {
+    g_mutex_lock(&lock_mutex);
     char *path = standin_state_file("lock");
     lock_fd = open(path, O_CREAT | O_RDWR, 0644);
     g_free(path);
     if (lock_fd >= 0)
         flock(lock_fd, LOCK_EX);
+    char *owner = read_file("transaction");
+    if (owner && !transaction_owner()) {
+        /* its process ended without ending it: roll it back */
+        char *snapshot = read_file("transaction.rollback");
+        write_file("state.txt", snapshot ? snapshot : "");
+        write_file("transaction.rollback", NULL);
+        write_file("transaction", NULL);
+        g_free(snapshot);
+    }
+    g_free(owner);
     char *text = read_file("state.txt");
     state_read(text);
     g_free(text);
 }
 
 static gboolean installed(const char *product);
-static int transaction_owner(void);
 
 /* Deletes the cached packages (packages/<product code>.msi) of products no longer installed. */
 static void prune_packages(void)
@@ -172,6 +185,7 @@ static guint unlock_state(gboolean save, guint rc)
     if (lock_fd >= 0)
         close(lock_fd);
     lock_fd = -1;
+    g_mutex_unlock(&lock_mutex);
     return rc;
 }
 
@@ -423,10 +437,6 @@ guint MsiBeginTransactionW(const uint16_t *name, guint attributes, guint *id, vo
     lock_state();
     guint rc = ERROR_INSTALL_ALREADY_RUNNING;
     if (!transaction_owner()) {
-        char *stale = read_file("transaction.rollback");
-        if (stale)
-            write_file("state.txt", stale); /* its owner ended without ending it: roll it back */
-        g_free(stale);
         char *snapshot = read_file("state.txt"), *owner = g_strdup_printf("%d\t%s\n", (int)getpid(), text ? text : "");
         write_file("transaction.rollback", snapshot ? snapshot : "");
         write_file("transaction", owner);
