@@ -126,69 +126,6 @@ static void write_file(const char *name, const char *text)
     g_free(path);
 }
 
-static int transaction_owner(void);
-
-/* Takes the state lock and loads the state; every call that reads or changes it starts here. */
-static void lock_state(void)
-{
-    g_mutex_lock(&lock_mutex);
-    char *path = standin_state_file("lock");
-    lock_fd = open(path, O_CREAT | O_RDWR, 0644);
-    g_free(path);
-    if (lock_fd >= 0)
-        flock(lock_fd, LOCK_EX);
-    char *owner = read_file("transaction");
-    if (owner && !transaction_owner()) {
-        /* its process ended without ending it: roll it back */
-        char *snapshot = read_file("transaction.rollback");
-        write_file("state.txt", snapshot ? snapshot : "");
-        write_file("transaction.rollback", NULL);
-        write_file("transaction", NULL);
-        g_free(snapshot);
-    }
-    g_free(owner);
-    char *text = read_file("state.txt");
-    state_read(text);
-    g_free(text);
-}
-
-static gboolean installed(const char *product);
-
-/* Deletes the cached packages (packages/<product code>.msi) of products no longer installed. */
-static void prune_packages(void)
-{
-    char *folder = standin_state_file("packages");
-    GDir *dir = g_dir_open(folder, 0, NULL);
-    for (const char *name; dir && (name = g_dir_read_name(dir));) {
-        char *product = g_strndup(name, strcspn(name, ".")), *path = g_build_filename(folder, name, NULL);
-        if (!installed(product))
-            unlink(path);
-        g_free(product);
-        g_free(path);
-    }
-    if (dir)
-        g_dir_close(dir);
-    g_free(folder);
-}
-
-/* Saves the state when asked and drops the lock. Outside a transaction, packages of removed
-   products go at once; within one, at its end, as a rollback brings them back. */
-static guint unlock_state(gboolean save, guint rc)
-{
-    if (save) {
-        char *text = state_text();
-        write_file("state.txt", text);
-        g_free(text);
-        if (!transaction_owner())
-            prune_packages();
-    }
-    if (lock_fd >= 0)
-        close(lock_fd);
-    lock_fd = -1;
-    g_mutex_unlock(&lock_mutex);
-    return rc;
-}
-
 static const char *get(const char *product, const char *name)
 {
     for (guint i = 0; i < state->len; i++) {
@@ -232,6 +169,65 @@ static gboolean busy(void)
 {
     int owner = transaction_owner();
     return owner && owner != getpid();
+}
+
+/* Takes the state lock and loads the state; every call that reads or changes it starts here. */
+static void lock_state(void)
+{
+    g_mutex_lock(&lock_mutex);
+    char *path = standin_state_file("lock");
+    lock_fd = open(path, O_CREAT | O_RDWR, 0644);
+    g_free(path);
+    if (lock_fd >= 0)
+        flock(lock_fd, LOCK_EX);
+    char *owner = read_file("transaction");
+    if (owner && !transaction_owner()) {
+        /* its process ended without ending it: roll it back */
+        char *snapshot = read_file("transaction.rollback");
+        write_file("state.txt", snapshot ? snapshot : "");
+        write_file("transaction.rollback", NULL);
+        write_file("transaction", NULL);
+        g_free(snapshot);
+    }
+    g_free(owner);
+    char *text = read_file("state.txt");
+    state_read(text);
+    g_free(text);
+}
+
+/* Deletes the cached packages (packages/<product code>.msi) of products no longer installed. */
+static void prune_packages(void)
+{
+    char *folder = standin_state_file("packages");
+    GDir *dir = g_dir_open(folder, 0, NULL);
+    for (const char *name; dir && (name = g_dir_read_name(dir));) {
+        char *product = g_strndup(name, strcspn(name, ".")), *path = g_build_filename(folder, name, NULL);
+        if (!installed(product))
+            unlink(path);
+        g_free(product);
+        g_free(path);
+    }
+    if (dir)
+        g_dir_close(dir);
+    g_free(folder);
+}
+
+/* Saves the state when asked and drops the lock. Outside a transaction, packages of removed
+   products go at once; within one, at its end, as a rollback brings them back. */
+static guint unlock_state(gboolean save, guint rc)
+{
+    if (save) {
+        char *text = state_text();
+        write_file("state.txt", text);
+        g_free(text);
+        if (!transaction_owner())
+            prune_packages();
+    }
+    if (lock_fd >= 0)
+        close(lock_fd);
+    lock_fd = -1;
+    g_mutex_unlock(&lock_mutex);
+    return rc;
 }
 
 /* ---- packages ---- */
@@ -396,6 +392,7 @@ int MsiSetInternalUI(int level, void **owner)
     return previous;
 }
 
+/* The log is appended to and flushed line by line, whatever the attributes ask. */
 guint MsiEnableLogW(guint mode, const uint16_t *log_path, guint attributes)
 {
     if (log_file)
