@@ -43,6 +43,7 @@ typedef struct { char *product, *name, *value; } Entry;
 
 static GArray *state;           /* of Entry, loaded from state.txt under the lock */
 static int lock_fd = -1;
+static GMutex lock_mutex;       /* the threads of this process, as flock serves processes */
 static FILE *log_file;
 static int ui_level = 1;        /* INSTALLUILEVEL_DEFAULT */
 static void *ui_owner;
@@ -125,32 +126,6 @@ static void write_file(const char *name, const char *text)
     g_free(path);
 }
 
-/* Takes the state lock and loads the state; every call that reads or changes it starts here. */
-static void lock_state(void)
-{
-    char *path = standin_state_file("lock");
-    lock_fd = open(path, O_CREAT | O_RDWR, 0644);
-    g_free(path);
-    if (lock_fd >= 0)
-        flock(lock_fd, LOCK_EX);
-    char *text = read_file("state.txt");
-    state_read(text);
-    g_free(text);
-}
-
-static guint unlock_state(gboolean save, guint rc)
-{
-    if (save) {
-        char *text = state_text();
-        write_file("state.txt", text);
-        g_free(text);
-    }
-    if (lock_fd >= 0)
-        close(lock_fd);
-    lock_fd = -1;
-    return rc;
-}
-
 static const char *get(const char *product, const char *name)
 {
     for (guint i = 0; i < state->len; i++) {
@@ -196,12 +171,73 @@ static gboolean busy(void)
     return owner && owner != getpid();
 }
 
+/* Takes the state lock and loads the state; every call that reads or changes it starts here. */
+static void lock_state(void)
+{
+    g_mutex_lock(&lock_mutex);
+    char *path = standin_state_file("lock");
+    lock_fd = open(path, O_CREAT | O_RDWR, 0644);
+    g_free(path);
+    if (lock_fd >= 0)
+        flock(lock_fd, LOCK_EX);
+    char *owner = read_file("transaction");
+    if (owner && !transaction_owner()) {
+        /* its process ended without ending it: roll it back */
+        char *snapshot = read_file("transaction.rollback");
+        write_file("state.txt", snapshot ? snapshot : "");
+        write_file("transaction.rollback", NULL);
+        write_file("transaction", NULL);
+        g_free(snapshot);
+    }
+    g_free(owner);
+    char *text = read_file("state.txt");
+    state_read(text);
+    g_free(text);
+}
+
+/* Deletes the cached packages (packages/<product code>.msi) of products no longer installed. */
+static void prune_packages(void)
+{
+    char *folder = standin_state_file("packages");
+    GDir *dir = g_dir_open(folder, 0, NULL);
+    for (const char *name; dir && (name = g_dir_read_name(dir));) {
+        char *product = g_strndup(name, strcspn(name, ".")), *path = g_build_filename(folder, name, NULL);
+        if (!installed(product))
+            unlink(path);
+        g_free(product);
+        g_free(path);
+    }
+    if (dir)
+        g_dir_close(dir);
+    g_free(folder);
+}
+
+/* Saves the state when asked and drops the lock. Outside a transaction, packages of removed
+   products go at once; within one, at its end, as a rollback brings them back. */
+static guint unlock_state(gboolean save, guint rc)
+{
+    if (save) {
+        char *text = state_text();
+        write_file("state.txt", text);
+        g_free(text);
+        if (!transaction_owner())
+            prune_packages();
+    }
+    if (lock_fd >= 0)
+        close(lock_fd);
+    lock_fd = -1;
+    g_mutex_unlock(&lock_mutex);
+    return rc;
+}
+
 /* ---- packages ---- */
 
 static LibmsiDatabase *open_package(const char *path)
 {
-    LibmsiDatabase *db = path ? libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
-    if (!db && path)
+    if (!path || !g_file_test(path, G_FILE_TEST_IS_REGULAR))
+        return NULL;
+    LibmsiDatabase *db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
+    if (!db)
         db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY | LIBMSI_DB_FLAGS_PATCH, NULL, NULL);
     return db;
 }
@@ -293,14 +329,6 @@ static guint done(char **pairs)
     return reboot && (reboot[0] == 'F' || reboot[0] == 'f') ? ERROR_SUCCESS_REBOOT_REQUIRED : ERROR_SUCCESS;
 }
 
-static void remove_product(const char *product)
-{
-    const char *cached = get(product, "LocalPackage");
-    if (cached)
-        unlink(cached);
-    set(product, NULL, NULL);
-}
-
 /* Records what MsiGetProductInfo returns for a product from its package and command line.
    A package that is not the cached copy is cached again as LocalPackage. */
 static void record_product(LibmsiDatabase *db, const char *product, const char *package, char **pairs)
@@ -364,6 +392,7 @@ int MsiSetInternalUI(int level, void **owner)
     return previous;
 }
 
+/* The log is appended to and flushed line by line, whatever the attributes ask. */
 guint MsiEnableLogW(guint mode, const uint16_t *log_path, guint attributes)
 {
     if (log_file)
@@ -405,10 +434,6 @@ guint MsiBeginTransactionW(const uint16_t *name, guint attributes, guint *id, vo
     lock_state();
     guint rc = ERROR_INSTALL_ALREADY_RUNNING;
     if (!transaction_owner()) {
-        char *stale = read_file("transaction.rollback");
-        if (stale)
-            write_file("state.txt", stale); /* its owner ended without ending it: roll it back */
-        g_free(stale);
         char *snapshot = read_file("state.txt"), *owner = g_strdup_printf("%d\t%s\n", (int)getpid(), text ? text : "");
         write_file("transaction.rollback", snapshot ? snapshot : "");
         write_file("transaction", owner);
@@ -433,13 +458,13 @@ guint MsiEndTransaction(unsigned long commit)
     if (transaction_owner() == getpid()) {
         char *snapshot = read_file("transaction.rollback");
         if (!commit)
-            write_file("state.txt", snapshot);
+            state_read(snapshot);
         g_free(snapshot);
         write_file("transaction.rollback", NULL);
         write_file("transaction", NULL);
         rc = ERROR_SUCCESS;
     }
-    unlock_state(FALSE, rc);
+    unlock_state(rc == ERROR_SUCCESS, rc);
     trace("MsiEndTransaction(%s) returned %u", commit ? "commit" : "rollback", rc);
     return rc;
 }
@@ -459,7 +484,7 @@ guint MsiInstallProductW(const uint16_t *package_path, const uint16_t *command_l
     const char *remove = command_value(pairs, "REMOVE");
     if (product && remove && !g_ascii_strcasecmp(remove, "ALL")) {
         rc = installed(product) ? rc : ERROR_UNKNOWN_PRODUCT;
-        remove_product(product);
+        set(product, NULL, NULL);
     } else if (product) {
         set(product, "State", "5");
         record_product(db, product, package, pairs);
@@ -507,7 +532,7 @@ guint MsiConfigureProductExW(const uint16_t *product_code, int level, int instal
     const char *remove = command_value(pairs, "REMOVE");
     if (rc == ERROR_SUCCESS || rc == ERROR_SUCCESS_REBOOT_REQUIRED) {
         if (install_state == INSTALLSTATE_ABSENT || (remove && !g_ascii_strcasecmp(remove, "ALL"))) {
-            remove_product(product);
+            set(product, NULL, NULL);
         } else {
             set(product, "State", install_state == INSTALLSTATE_ADVERTISED ? "1" : "5");
             for (char **p = pairs; p[0]; p += 2)
