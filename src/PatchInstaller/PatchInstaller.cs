@@ -316,10 +316,9 @@ namespace torneTec.SetupGen.PatchInstaller
                                         }
                                         Console.WriteLine("An external MSI operation is still in progress. torneTec Setup can't continue.");
                                         Log.Logger.Error("An external MSI operation is still in progress. torneTec Setup can't continue.");
-                                        
+                                        rc = 2;
                                         Console.WriteLine("PATCHINSTALLER_GLOBALRETURN: {0}", rc.ToString());
                                         Log.Logger.Info("PATCHINSTALLER_GLOBALRETURN: {0}", rc.ToString());
-                                        rc = 2;
                                         CopyLogfiles("", mainPatchGuid);
                                         return (rc);
                                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using torneTec.SetupGen.Helpers.Logging;
+using torneTec.SetupGen.PatchInstaller.CommandLine;
 using torneTec.SetupGen.PatchInstaller.UserInterface.Forms.Properties;
 
 namespace torneTec.SetupGen.PatchInstaller.UserInterface
@@ -36,9 +37,14 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface
         /// Asks whether to reboot now.
         /// </summary>
         /// <param name="install">True after an install, false after an uninstall.</param>
-        /// <returns>OK to reboot now, Cancel otherwise.</returns>
+        /// <returns>OK to reboot now, Cancel otherwise; OK without asking under --nogui, which
+        /// reboots without confirmation.</returns>
         public static DialogResult AskForReboot(bool install)
         {
+            if (Options.ClOptions.NoGui)
+            {
+                return DialogResult.OK;
+            }
             string setupName = (null != BackgroundWindow.backgroundForm) ? BackgroundWindow.backgroundForm.lblDisplaynameSetupInfo.Text : Resources.Title_TornetecPatch;
             string text = install ? Resources.AskUserForReboot_Install_Text : Resources.AskUserForReboot_UninstallPatch_Text;
             return MainErrorMessageBox(string.Format(text, setupName), Resources.AskUserForReboot_Caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
