@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -49,16 +50,38 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         public static int Run(string exe, out string output, params string[] args)
         {
+            return Run(exe, null, out output, args);
+        }
+
+        /// <summary>
+        /// As Run, with environment variables set for the child (a null value removes one). A child
+        /// that has not ended after five minutes (a dialog nobody answers) is killed.
+        /// </summary>
+        public static int Run(string exe, IDictionary<string, string> environment, out string output, params string[] args)
+        {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             info.WorkingDirectory = Path.GetDirectoryName(exe);
+            foreach (KeyValuePair<string, string> variable in environment ?? new Dictionary<string, string>())
+            {
+                info.EnvironmentVariables.Remove(variable.Key);
+                if (null != variable.Value)
+                {
+                    info.EnvironmentVariables[variable.Key] = variable.Value;
+                }
+            }
             using (Process process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
+                var standard = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(300000))
+                {
+                    process.Kill();
+                }
                 process.WaitForExit();
+                output = standard.Result + error.Result;
                 return process.ExitCode;
             }
         }
