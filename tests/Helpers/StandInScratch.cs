@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
+using torneTec.SetupGen.Helpers.MsInstallerInterface;
 using Xunit;
 
 namespace torneTec.SetupGen.Tests.Helpers
@@ -27,9 +27,6 @@ namespace torneTec.SetupGen.Tests.Helpers
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
 
-        [DllImport("msi.dll", CharSet = CharSet.Unicode, EntryPoint = "MsiInstallProductW", ExactSpelling = true)]
-        private static extern uint MsiInstallProduct(string packagePath, string commandLine);
-
         public StandInScratch()
         {
             Directory.CreateDirectory(Folder);
@@ -41,7 +38,7 @@ namespace torneTec.SetupGen.Tests.Helpers
         {
             string package = Path.Combine(Folder, "product.msi");
             MsiBuild(package, "-i", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Inputs", "Msi", "Property.idt"));
-            Assert.Equal(0u, MsiInstallProduct(package, ""));
+            Assert.Equal(0u, MsInstallerComInterop.MsiInstallProduct(package, ""));
             return ProductCode;
         }
 

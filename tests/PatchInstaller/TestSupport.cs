@@ -75,18 +75,49 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
         /// </summary>
         public static System.Threading.Tasks.Task<string> When(string formTypeName, Func<Form, string> answer)
         {
+            return System.Threading.Tasks.Task.Run(() => Answer(formTypeName, answer));
+        }
+
+        /// <summary>
+        /// Answers forms one after the other: each pair is a form type name and its answer. The
+        /// task gives the answers' results joined by "|".
+        /// </summary>
+        public static System.Threading.Tasks.Task<string> InTurn(params object[] formTypeNamesAndAnswers)
+        {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                while (true)
+                string[] results = new string[formTypeNamesAndAnswers.Length / 2];
+                for (int i = 0; i < results.Length; i++)
                 {
-                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == formTypeName && f.Visible && !f.Disposing);
-                    if (null != form)
-                    {
-                        return (string)form.Invoke(new Func<string>(() => answer(form)));
-                    }
-                    Thread.Sleep(50);
+                    results[i] = Answer((string)formTypeNamesAndAnswers[2 * i], (Func<Form, string>)formTypeNamesAndAnswers[2 * i + 1]);
                 }
+                return string.Join("|", results);
             });
+        }
+
+        /// <summary>
+        /// Closes a message box with the given button and gives its caption.
+        /// </summary>
+        public static Func<Form, string> Button(DialogResult button)
+        {
+            return form =>
+            {
+                form.DialogResult = button;
+                return form.Text;
+            };
+        }
+
+        private static string Answer(string formTypeName, Func<Form, string> answer)
+        {
+            while (true)
+            {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == formTypeName && f.Visible && !f.Disposing);
+                if (null != form)
+                {
+                    return (string)form.Invoke(new Func<string>(() => answer(form)));
+                }
+                Thread.Sleep(50);
+            }
         }
     }
 }
