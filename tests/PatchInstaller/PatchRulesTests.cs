@@ -132,7 +132,8 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
             update.Forbidden = new[] {
                 new PatchDescriptionForbiddenExclusive { MainProductCode = code, MainPatchVersion = "1.0.0.0", DisplayName = "Other Update" },
                 new PatchDescriptionForbiddenExclusive { MainProductCode = code.ToLowerInvariant(), MainPatchVersion = "2.0.0.0", DisplayName = "Exclusive Update" } };
-            var answer = UserAnswers.When("MessageBoxForm", form => { string text = form.Controls.Cast<System.Windows.Forms.Control>().Aggregate("", (t, c) => t + c.Text) + form.Text; form.Close(); return text; });
+            // Mono's message box keeps its text in the field msgbox_text.
+            var answer = UserAnswers.When("MessageBoxForm", form => { form.Close(); return (string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); });
             bool forbidden = Program.FindForbiddenPatches(update, "/nowhere");
             update.Forbidden = update.Forbidden.Take(1).ToArray();
             Isolated.Return(new[] { forbidden.ToString(), answer.Result, Program.FindForbiddenPatches(update, "/nowhere").ToString() });
