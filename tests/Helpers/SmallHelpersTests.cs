@@ -62,8 +62,8 @@ namespace torneTec.SetupGen.Tests.Helpers
         [Fact]
         public void ParserReadsQuotedAndPlainProperties()
         {
-            string properties = "DSPACEROOT=\"C:\\Program Files\\x\" LICENSEFILE=\"\" SQLSERVER=host1 SC_0003=\"y\" SC_0002=last";
-            Assert.Equal("C:\\Program Files\\x", Parser.GetPropertyFromString("DSPACEROOT", properties));
+            string properties = "DSTOOLSDIR=\"C:\\Program Files\\x\" LICENSEFILE=\"\" SQLSERVER=host1 SC_0003=\"y\" SC_0002=last";
+            Assert.Equal("C:\\Program Files\\x", Parser.GetPropertyFromString("DSTOOLSDIR", properties));
             Assert.Equal("host1", Parser.GetPropertyFromString("SQLSERVER", properties));
             Assert.Equal("", Parser.GetPropertyFromString("LICENSEFILE", properties));
             Assert.Equal("last", Parser.GetPropertyFromString("SC_0002", properties));

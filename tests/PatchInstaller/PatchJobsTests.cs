@@ -23,7 +23,7 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
         {
             using (PatchScratch scratch = new PatchScratch())
             {
-                scratch.SetupProduct("DSTARGETDIR=" + scratch.Product + " DSPACEROOT=/opt/tornetec");
+                scratch.SetupProduct("DSTARGETDIR=" + scratch.Product + " DSTOOLSDIR=/opt/tornetec");
                 string output;
                 // P3, with the install folder naming the product
                 Assert.Equal(0, scratch.RunPackage(out output, "--install", scratch.Product, "--nogui"));
@@ -37,7 +37,7 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
                 Assert.Contains("PATCHINSTALLER_GLOBALRETURN: 0", File.ReadAllText(Path.Combine(scratch.LogFolder, "torneTecInstaller.log")));
                 // P9: CustomInstall.bat saw DS_Install and the product's install properties
                 string seen = Path.Combine(scratch.Product, "CustomInstall.txt");
-                Assert.Equal(new[] { "DS_DSPACEROOT=/opt/tornetec", "DS_DSTARGETDIR=" + scratch.Product, "DS_Install=1" }, File.ReadAllLines(seen));
+                Assert.Equal(new[] { "DS_DSTARGETDIR=" + scratch.Product, "DS_DSTOOLSDIR=/opt/tornetec", "DS_Install=1" }, File.ReadAllLines(seen));
 
                 // P4, from the installer copy alone (no MONO_PATH)
                 Assert.Equal(0, scratch.Run(scratch.InstallerCopy, out output, "--uninstall", PatchScratch.MainProductCode, "--version", PatchScratch.PatchVersion, "--nogui"));
