@@ -4,6 +4,7 @@ using Xunit;
 
 namespace torneTec.SetupGen.Tests.Helpers
 {
+    [Collection("Stand-in state")]
     public class ConsoleTests
     {
         [Fact]

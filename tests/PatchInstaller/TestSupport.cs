@@ -132,7 +132,8 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static string Answer(string formTypeName, Func<Form, string> answer)
         {
-            while (true)
+            // A form that never comes fails the test instead of hanging the run.
+            for (DateTime giveUp = DateTime.Now.AddMinutes(2); DateTime.Now < giveUp; )
             {
                 Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == formTypeName && f.Visible && !f.Disposing);
                 if (null != form)
@@ -141,6 +142,7 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
                 }
                 Thread.Sleep(50);
             }
+            throw new TimeoutException(formTypeName + " was not shown.");
         }
     }
 }
