@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -79,6 +81,53 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
         }
     }
 
+    /// <summary>
+    /// P5 as a user runs it: the package started with no command, its dialogs (owned by the
+    /// background window, which runs on a thread of its own) answered with Next (Alt+N) and the
+    /// final note with Return, through xdotool on the test's X display.
+    /// </summary>
+    [Collection("Patch package runs")]
+    public class GuiRunTests
+    {
+        [Fact]
+        public void NextThroughEveryDialogUpdatesBothInstances()
+        {
+            using (PatchScratch scratch = new PatchScratch())
+            using (ManualResetEventSlim ended = new ManualResetEventSlim())
+            {
+                string second = scratch.Product + "2", secondCode = PatchScratch.MainProductCode.Replace("E8}", "E9}");
+                scratch.SetupProduct("DSTARGETDIR=" + scratch.Product);
+                scratch.SetupProduct("DSTARGETDIR=" + second, secondCode, second);
+                Task answers = Task.Run(() =>
+                {
+                    while (!ended.Wait(1000))
+                    {
+                        XdoTool(XdoTool("search", "--onlyvisible", "--name", "^Note$") ? "Return" : "alt+n");
+                    }
+                });
+                string output;
+                int rc = scratch.RunPackage(out output);
+                ended.Set();
+                answers.Wait();
+                Assert.Equal(0, rc);
+                Assert.NotNull(scratch.ArpValue(PatchScratch.PatchKey, "torneTecCreated"));
+                Assert.NotNull(scratch.ArpValue(secondCode + PatchScratch.PatchVersion, "torneTecCreated"));
+            }
+        }
+
+        /// <summary>Runs xdotool with the arguments, or presses the key when only one is given.</summary>
+        private static bool XdoTool(params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("xdotool", 1 == args.Length ? "key " + args[0] : string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return 0 == process.ExitCode;
+            }
+        }
+    }
+
     [CollectionDefinition("Patch package runs", DisableParallelization = true)]
     public class PatchPackageRunsCollection
     {
@@ -125,11 +174,12 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
             Exec("bash", Path.Combine(Root, "stubs/sfxArchive/make-patch-package.sh"), patch, InstallerBin, Path.Combine(Out, "sfxArchive.exe"), Path.Combine(Folder, "Update.exe"));
         }
 
-        /// <summary>Registers the example product (Example.msi) installed with these properties.</summary>
-        public void SetupProduct(string properties)
+        /// <summary>Registers the example product (Example.msi) installed with these properties, by
+        /// default as MainProductCode in Product.</summary>
+        public void SetupProduct(string properties, string mainProductCode = MainProductCode, string folder = null)
         {
             string output;
-            Assert.Equal(0, Run(Path.Combine(Out, "ProductSetup.exe"), out output, Path.Combine(Out, "Example.msi"), MainProductCode, Product, properties));
+            Assert.Equal(0, Run(Path.Combine(Out, "ProductSetup.exe"), out output, Path.Combine(Out, "Example.msi"), mainProductCode, folder ?? Product, properties));
         }
 
         public int Run(string exe, out string output, params string[] args)
