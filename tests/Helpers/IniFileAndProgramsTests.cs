@@ -9,6 +9,7 @@ using Xunit;
 namespace torneTec.SetupGen.Tests.Helpers
 {
     /// <summary>H4: IniFileHandler, RunningPrograms (its program list is an ini file) and Execute.</summary>
+    [Collection("Stand-in state")]
     public class IniFileAndProgramsTests : IDisposable
     {
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;

@@ -8,7 +8,8 @@ namespace torneTec.SetupGen.Tests.Helpers
 {
     /// <summary>
     /// Tests that point the native stand-ins at a scratch state folder (MSI_STANDIN_DIR, one
-    /// process-wide variable) run in this collection, apart from every other test.
+    /// process-wide variable), read the shared log or scan the process list run in this
+    /// collection, apart from every other test.
     /// </summary>
     [CollectionDefinition("Stand-in state", DisableParallelization = true)]
     public class StandInStateCollection

@@ -152,6 +152,7 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface.Forms
             // 
             resources.ApplyResources(this.lblActivity, "lblActivity");
             this.lblActivity.MaximumSize = new System.Drawing.Size(562, 0);
+            this.lblActivity.MinimumSize = new System.Drawing.Size(100, 0);
             this.lblActivity.Name = "lblActivity";
             // 
             // lblActivityText
