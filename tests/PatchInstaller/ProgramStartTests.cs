@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using torneTec.SetupGen.PatchInstaller.CommandLine;
 using torneTec.SetupGen.PatchInstaller.UserInterface.Forms;
 using Xunit;
@@ -60,6 +63,27 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
         {
             Options.ParseCommandLine(new[] { "--install", (string)Isolated.Args[0], "--nogui" }, false);
             Isolated.Return(Options.ClOptions.Install);
+        }
+
+        [Fact]
+        public void SecondInstanceIsRefused()
+        {
+            using (new Mutex(true, "nameMutexPatchInstaller"))
+            {
+                Assert.Equal("-1|" + torneTec.SetupGen.PatchInstaller.UserInterface.Forms.Properties.Resources.Title_TornetecPatch,
+                    (string)Isolated.Run(SecondMainInDomain));
+            }
+        }
+
+        private static void SecondMainInDomain()
+        {
+            Assert.Empty(Isolated.Args);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture, uiCulture = Thread.CurrentThread.CurrentUICulture;
+            var box = UserAnswers.When("MessageBoxForm", UserAnswers.Button(DialogResult.OK));
+            object rc = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--help" } });
+            Thread.CurrentThread.CurrentCulture = culture;
+            Thread.CurrentThread.CurrentUICulture = uiCulture;
+            Isolated.Return(rc + "|" + box.Result);
         }
 
         [Fact]
