@@ -28,7 +28,6 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static void SelectInDomain()
         {
-            Assert.Empty(Isolated.Args);
             Options.ParseCommandLine(new string[0], false);
             var products = new Dictionary<ArpMainEntry, PatchDescriptionPatch>();
             foreach (string location in new[] { "/opt/first", "/opt/second" })
@@ -56,7 +55,6 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static void SelectNothingInDomain()
         {
-            Assert.Empty(Isolated.Args);
             Options.ParseCommandLine(new string[0], false);
             var products = new Dictionary<ArpMainEntry, PatchDescriptionPatch>
             {
@@ -108,7 +106,6 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static void CancelWelcomeInDomain()
         {
-            Assert.Empty(Isolated.Args);
             Func<Form, string> cancel = form =>
             {
                 form.CancelButton.PerformClick();

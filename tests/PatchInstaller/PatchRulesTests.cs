@@ -197,7 +197,6 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static void ExitCodesInDomain()
         {
-            Assert.Empty(Isolated.Args);
             int clean = (int)Call("ComputeMainResultCode");
             Program.MainResultRebootNeeded = true;
             int reboot = (int)Call("ComputeMainResultCode");

@@ -77,7 +77,6 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static void SecondMainInDomain()
         {
-            Assert.Empty(Isolated.Args);
             CultureInfo culture = Thread.CurrentThread.CurrentCulture, uiCulture = Thread.CurrentThread.CurrentUICulture;
             var box = UserAnswers.When("MessageBoxForm", UserAnswers.Button(DialogResult.OK));
             object rc = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--help" } });
@@ -98,7 +97,6 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static void ReportInDomain()
         {
-            Assert.Empty(Isolated.Args);
             var answer = UserAnswers.When("InternalErrorDialog", form =>
             {
                 InternalErrorDialog dialog = (InternalErrorDialog)form;

@@ -18,21 +18,26 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
         {
             AppDomain domain = AppDomain.CreateDomain("isolated", null, AppDomain.CurrentDomain.SetupInformation);
             domain.SetData("args", args);
+            domain.DoCallBack(DropConsoleOutput);
             domain.DoCallBack(action);
             return domain.GetData("result");
         }
 
         /// <summary>
-        /// The arguments given to Run; the program's console output in this domain is dropped.
+        /// The arguments given to Run.
         /// </summary>
         public static object[] Args
         {
-            get
-            {
-                Console.SetOut(TextWriter.Null);
-                Console.SetError(TextWriter.Null);
-                return (object[])AppDomain.CurrentDomain.GetData("args");
-            }
+            get { return (object[])AppDomain.CurrentDomain.GetData("args"); }
+        }
+
+        /// <summary>
+        /// The program's console output in the new domain is dropped.
+        /// </summary>
+        private static void DropConsoleOutput()
+        {
+            Console.SetOut(TextWriter.Null);
+            Console.SetError(TextWriter.Null);
         }
 
         public static void Return(object result)
