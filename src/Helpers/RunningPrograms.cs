@@ -106,20 +106,17 @@ namespace torneTec.SetupGen.Helpers
             foreach (string processWithExe in listProcessesToKill)
             {
                 string process = processWithExe.Substring(0, processWithExe.Length - 4);
-                // The process list is re-read for each entry so processes stopped earlier in the
-                // loop are not matched again.
-                Process[] procs = Process.GetProcesses();
+                // The processes are taken by name for each entry so processes stopped earlier in
+                // the loop are not matched again.
+                Process[] procs = Process.GetProcessesByName(process);
                 for (int i = 0; i < procs.Length; i++)
                 {
                     Process proc = procs[i];
-                    if (proc.ProcessName == process)
-                    {
-                        Log.Logger.Info("Stopping process: {0}", process);
-                        proc.Kill();
-                        // Waits at most four seconds per process, then moves on whether or not it
-                        // has exited.
-                        proc.WaitForExit(4000);
-                    }
+                    Log.Logger.Info("Stopping process: {0}", process);
+                    proc.Kill();
+                    // Waits at most four seconds per process, then moves on whether or not it
+                    // has exited.
+                    proc.WaitForExit(4000);
                 }
             }
         }

@@ -627,7 +627,7 @@ namespace torneTec.SetupGen.PatchInstaller
             // because the installation will be restarted automatically
             if (listGUIlessrunningExe != null && (listGUIlessrunningExe.Count > 0))
             {
-                Log.Logger.Info("Terminate the following NoGui processes: {0}", listGUIlessrunningExe.ToString());
+                Log.Logger.Info("Terminate the following NoGui processes: {0}", string.Join(", ", listGUIlessrunningExe));
                 RunningPrograms.KillProceses(listGUIlessrunningExe.Select(exe => exe + ".exe").ToList());
             }
             // ============== STEP 3 End ============== 
