@@ -109,7 +109,7 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
                 int rc = scratch.RunPackage(out output);
                 ended.Set();
                 answers.Wait();
-                Assert.Equal(0, rc);
+                Assert.True(0 == rc, output);
                 Assert.NotNull(scratch.ArpValue(PatchScratch.PatchKey, "torneTecCreated"));
                 Assert.NotNull(scratch.ArpValue(secondCode + PatchScratch.PatchVersion, "torneTecCreated"));
             }
