@@ -52,6 +52,9 @@ namespace torneTec.SetupGen.Helpers
         [DllImport("kernel32.dll", SetLastError=true)]
         static extern IntPtr CreateToolhelp32Snapshot(SnapshotFlags dwFlags, UInt32 th32ProcessID);
 
+        [DllImport("kernel32.dll", SetLastError=true)]
+        static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("kernel32", SetLastError=true, CharSet = CharSet.Auto)]
         static extern bool Process32First ([In] IntPtr hSnapshot, ref PROCESSENTRY32 lppe);
 
@@ -78,6 +81,7 @@ namespace torneTec.SetupGen.Helpers
         private static Process GetParentProcess(int pid)
         {
             Process parentProcess = null;
+            IntPtr hSS = IntPtr.Zero;
 
             try {
                 PROCESSENTRY32 procEntry = new PROCESSENTRY32 ();
@@ -85,7 +89,7 @@ namespace torneTec.SetupGen.Helpers
                 procEntry.dwSize = (uint)Marshal.SizeOf(typeof(PROCESSENTRY32));
 
                 // A process id of 0 is required here; it is ignored for process snapshots.
-                IntPtr hSS = CreateToolhelp32Snapshot(SnapshotFlags.Process, 0);
+                hSS = CreateToolhelp32Snapshot(SnapshotFlags.Process, 0);
 
                 if (Process32First (hSS, ref procEntry))
                 {
@@ -108,6 +112,14 @@ namespace torneTec.SetupGen.Helpers
             catch (Exception exc)
             {
                 throw new ApplicationException ("Can't get the process.", exc);
+            }
+            finally
+            {
+                // The snapshot is a kernel handle of its own and is closed on every path.
+                if (IntPtr.Zero != hSS)
+                {
+                    CloseHandle(hSS);
+                }
             }
 
             return parentProcess;

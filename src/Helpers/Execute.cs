@@ -138,9 +138,10 @@ namespace torneTec.SetupGen.Helpers
             List<string> stoppedServices = new List<string>();
             foreach (string serviceName in servicesToStop)
             {
+                ServiceController service = null;
                 try
                 {
-                    ServiceController service = new ServiceController(serviceName);
+                    service = new ServiceController(serviceName);
                     if (ServiceControllerStatus.Running == service.Status)
                     {
                         service.Stop();
@@ -165,6 +166,13 @@ namespace torneTec.SetupGen.Helpers
                     Log.Logger.Error("Got exception stopping the service \"{0}\". Exception: \"{1}\".", serviceName, ex.Message);
                     Log.Logger.Error("Stack trace: {0}", Log.FullStackTrace(ex));
                 }
+                finally
+                {
+                    if (null != service)
+                    {
+                        service.Dispose();
+                    }
+                }
             }
             return stoppedServices;
         }
@@ -182,9 +190,10 @@ namespace torneTec.SetupGen.Helpers
             TimeSpan timeOut = TimeSpan.FromMilliseconds(5000);
             foreach (string serviceName in servicesToStart)
             {
+                ServiceController service = null;
                 try
                 {
-                    ServiceController service = new ServiceController(serviceName);
+                    service = new ServiceController(serviceName);
                     // Only services in state Stopped are started; services that are starting,
                     // stopping or paused are left alone.
                     if (ServiceControllerStatus.Stopped == service.Status)
@@ -201,6 +210,13 @@ namespace torneTec.SetupGen.Helpers
                 {
                     Log.Logger.Error("Got exception starting the service \"{0}\". Exception: \"{1}\".", serviceName, ex.Message);
                     Log.Logger.Error("Stack trace: {0}", Log.FullStackTrace(ex));
+                }
+                finally
+                {
+                    if (null != service)
+                    {
+                        service.Dispose();
+                    }
                 }
             }
         }

@@ -118,6 +118,7 @@ namespace torneTec.SetupGen.Helpers
                 var regKey = @"SOFTWARE\torneTec\_PendingReboot";
                 UIntPtr ptrSubKey;
                 RegOpenKeyEx(RegistryHive.LocalMachine, @"Software", 0, KEY_READ, out ptrSubKey);
+                RegCloseKey(ptrSubKey);
                 RegResult regCreate;
                 // Creating the key as volatile means it lives only in memory and disappears at the
                 // next restart, which is what makes it a "restart pending" marker.

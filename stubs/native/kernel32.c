@@ -114,6 +114,17 @@ void *CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid)
     return snapshot;
 }
 
+/* Handles are snapshots or the pseudo handle of GetCurrentProcess, which stays open. */
+int CloseHandle(Snapshot *snapshot)
+{
+    if (!snapshot || snapshot == (void *)-1) {
+        errno = ERROR_INVALID_HANDLE;
+        return 0;
+    }
+    free(snapshot);
+    return 1;
+}
+
 static int next_process(Snapshot *snapshot, PROCESSENTRY32 *entry)
 {
     if (!snapshot || snapshot == (void *)-1) {
@@ -144,7 +155,7 @@ int Process32Next(Snapshot *snapshot, PROCESSENTRY32 *entry)
     return next_process(snapshot, entry);
 }
 
-void GetSystemInfo(SYSTEM_INFO *info)
+void GetNativeSystemInfo(SYSTEM_INFO *info)
 {
     struct utsname system;
     cpu_set_t cpus;

@@ -72,7 +72,7 @@ namespace torneTec.SetupGen.Tests.Helpers
             Assert.Equal(RegistryValueKind.ExpandString, read.Values["HelpLink"].kind);
             Assert.Equal(@"%ProgramFiles%\help", read.Values["HelpLink"].data);
             Assert.Equal("x", read.Values["Custom"].data);
-            Assert.Equal(new FileInfo(Exe).FullName + " --uninstall \"" + main + "\"", read.Values["UninstallString"].data);
+            Assert.Equal("\"" + new FileInfo(Exe).FullName + "\" --uninstall \"" + main + "\"", read.Values["UninstallString"].data);
 
             Assert.Equal(new[] { main, instance }, ArpMainEntry.GetAllInstalledInstances(main).Select(e => e.ArpRegistryKeyName));
 
@@ -93,7 +93,7 @@ namespace torneTec.SetupGen.Tests.Helpers
             ArpPatchEntry found = Assert.Single(ArpPatchEntry.GetAllPatches(new ArpMainEntry(main)));
             Assert.Equal(new MsiVersion("2.1"), found.Version);
             Assert.Equal(pair.ToString(), Assert.Single(found.PatchedMsiProductCodes).ToString());
-            Assert.EndsWith(" --uninstall \"" + main + "\" --version \"2.1.0.0\"", (string)found.Values["UninstallString"].data);
+            Assert.Equal("\"" + new FileInfo(Exe).FullName + "\" --uninstall \"" + main + "\" --version \"2.1.0.0\"", (string)found.Values["UninstallString"].data);
 
             found.RemoveArpEntryFromRegistry();
             Assert.Null(ArpPatchEntry.GetAllPatches(mainEntry));
@@ -110,9 +110,11 @@ namespace torneTec.SetupGen.Tests.Helpers
             Assert.Throws<ArpAccessException>(() => new ArpEntry(main).RemoveArpEntryFromRegistry());
             Assert.True(new ArpEntry(main).RegKeyExists);
 
-            // Removing a main entry takes every own key that starts with its name, foreign ones stay.
+            // Removing a main entry takes its own patch entries, foreign ones and other entries
+            // whose names start with its name stay.
             string other = InstanceGuids.ReplaceLastDigit(main, '1');
             ArpMainEntry otherEntry = WriteMain(other, NewCode());
+            WriteMain(other + "Tools", NewCode());
             new ArpPatchEntry(other, "3.0", Values("DisplayName", "Update"), new MsiProductCodePatchGuidPair[0]).WriteArpEntryToRegistry(Exe);
             WriteForeignKey(other + "9.0.0.0");
             Assert.Equal("3.0.0.0", Assert.Single(ArpPatchEntry.GetAllPatches(otherEntry)).Version.ToString());
@@ -120,6 +122,7 @@ namespace torneTec.SetupGen.Tests.Helpers
             Assert.False(otherEntry.RegKeyExists);
             Assert.False(new ArpEntry(other + "3.0.0.0").RegKeyExists);
             Assert.True(new ArpEntry(other + "9.0.0.0").RegKeyExists);
+            Assert.True(new ArpMainEntry(other + "Tools").RegKeyExists);
         }
 
         [Fact]

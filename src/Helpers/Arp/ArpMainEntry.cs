@@ -195,10 +195,10 @@ namespace torneTec.SetupGen.Helpers.Arp
                 Logging.Log.Logger.Trace("New value: \"{0}\" = \"{1}\".", "torneTecCreated", sb);
                 Values["torneTecCreated"] = new RegistryData(Microsoft.Win32.RegistryValueKind.String, sb.ToString());
 
-                // Only the key name is quoted and the executable path is not, so a path that
-                // contains spaces is written unquoted.
-                string modify = string.Format("{0} --modify \"{1}\"", file.FullName, ArpRegistryKeyName);
-                string uninstall = string.Format("{0} --uninstall \"{1}\"", file.FullName, ArpRegistryKeyName);
+                // The executable path and the key name are quoted, so a path that contains spaces
+                // stays one argument.
+                string modify = string.Format("\"{0}\" --modify \"{1}\"", file.FullName, ArpRegistryKeyName);
+                string uninstall = string.Format("\"{0}\" --uninstall \"{1}\"", file.FullName, ArpRegistryKeyName);
                 Logging.Log.Logger.Trace("Write new ModifyPath value: \"{0}\": \"{1}\".", "ModifyPath", modify);
                 Logging.Log.Logger.Trace("Write new UninstallString value: \"{0}\": \"{1}\".", "UninstallString", uninstall);
 
@@ -242,15 +242,15 @@ namespace torneTec.SetupGen.Helpers.Arp
                 using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true))
                 {
                     bool arpEntryFound = false;
-                    // The match is a case-insensitive prefix, so every subkey whose name begins
-                    // with ArpRegistryKeyName is a candidate, and more than one can be deleted in
-                    // a single call.
+                    // The match ignores case: the key itself and the patch entries of this product
+                    // (ArpRegistryKeyName followed by a four-part version) are candidates, so more
+                    // than one can be deleted in a single call.
                     foreach ( string key_string in key.GetSubKeyNames())
                     {
                         Logging.Log.Logger.Trace("Search for part of Value {0} in key {1}", key_string, ArpRegistryKeyName);
                         // The Uninstall key is assumed to open. If it does not, key is null and
                         // the resulting exception is wrapped into ArpAccessException below.
-                        if (key_string.ToUpper().StartsWith(ArpRegistryKeyName.ToUpper()))
+                        if (Regex.IsMatch(key_string, "^" + Regex.Escape(ArpRegistryKeyName) + @"(\d+\.\d+\.\d+\.\d+)?$", RegexOptions.IgnoreCase))
                         {
                             Logging.Log.Logger.Trace("arpEntryFound true");
                             // The subkey is opened read-only, only to inspect its value names. It
@@ -275,12 +275,11 @@ namespace torneTec.SetupGen.Helpers.Arp
                             if (!tornetecCreatedFound)
                             {
                                 Logging.Log.Logger.Warn("Will not delete ARP registry key \"{0}\", because it is not created by the bootstrapper", ArpRegistryKeyName);
+                                subkey.Close();
+                                subkey = null;
                             }
                             else
                             {
-                                // If several subkeys match, an earlier subkey that is skipped for
-                                // lacking the marker stays open until it is overwritten. Only the
-                                // last one is closed in finally.
                                 subkey.Close();
                                 subkey = null;
                                 Logging.Log.Logger.Trace("Delete registry SubKeyTree {0}\\{1}.", "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", ArpRegistryKeyName);

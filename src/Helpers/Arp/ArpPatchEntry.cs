@@ -180,9 +180,9 @@ namespace torneTec.SetupGen.Helpers.Arp
                 Values["torneTecCreated"] = new RegistryData(RegistryValueKind.String, productCodes.ToString());
 
                 {
-                    // For example setup.exe --uninstall "MAIN" --version "1.2.3"; the main key
+                    // For example "setup.exe" --uninstall "MAIN" --version "1.2.3"; the main key
                     // name is passed, not the patch key name.
-                    String uninst = String.Format("{0} --uninstall \"{1}\" --version \"{2}\"", 
+                    String uninst = String.Format("\"{0}\" --uninstall \"{1}\" --version \"{2}\"", 
                         patchInstaller.FullName, MainKeyName, Version.ToString());
                     Log.Logger.Trace("Write new UninstallString value: \"UninstallString\": \"{0}\".", uninst);
                     Values["UninstallString"] = new RegistryData(RegistryValueKind.String, uninst);

@@ -121,6 +121,12 @@ Version=12.0
                         if (line.StartsWith("["))
                         {
                             // section name
+                            if (!line.EndsWith("]"))
+                            {
+                                Log.Logger.Error("Error in line {0}: no ']' found.", iLinenumber);
+                                bSuccess = false;
+                                break;
+                            }
 
                             // extract section name
                             currentSection = line.Substring(1, line.Length - 2);

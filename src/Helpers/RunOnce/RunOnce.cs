@@ -17,6 +17,7 @@ namespace torneTec.SetupGen.Helpers.RunOnce
         {
             bool success = true;   //return value
             bool succRegistryOpenSubKey;
+            RegistryKey HKLMKey = null;
 
             //check input parameters
             if (string.IsNullOrEmpty(runOnceValueName) || string.IsNullOrEmpty(runOnceComamnd))
@@ -28,7 +29,7 @@ namespace torneTec.SetupGen.Helpers.RunOnce
             else
                 try
                 {
-                    RegistryKey HKLMKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true);
+                    HKLMKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true);
                     succRegistryOpenSubKey = null != HKLMKey;
 
                     if (succRegistryOpenSubKey)
@@ -44,6 +45,13 @@ namespace torneTec.SetupGen.Helpers.RunOnce
                     Log.Logger.Fatal("Failed to write RunOnce value to the registry:");
                     Log.Logger.Fatal("{0}", ex.Message);
                     throw;
+                }
+                finally
+                {
+                    if (null != HKLMKey)
+                    {
+                        HKLMKey.Close();
+                    }
                 }
 
             return success;

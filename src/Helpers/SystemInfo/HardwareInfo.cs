@@ -12,7 +12,7 @@ namespace torneTec.SetupGen.Helpers.SystemInfo
     {
 
         /// <summary>
-        /// Field order and types must match the native SYSTEM_INFO layout, because GetSystemInfo
+        /// Field order and types must match the native SYSTEM_INFO layout, because GetNativeSystemInfo
         /// fills it by position.
         /// </summary>
         private struct SYSTEM_INFO
@@ -45,7 +45,7 @@ namespace torneTec.SetupGen.Helpers.SystemInfo
         }
 
         [DllImport("kernel32.dll")]
-        static extern void GetSystemInfo([MarshalAs(UnmanagedType.Struct)] ref SYSTEM_INFO lpSystemInfo);
+        static extern void GetNativeSystemInfo([MarshalAs(UnmanagedType.Struct)] ref SYSTEM_INFO lpSystemInfo);
 
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
@@ -61,7 +61,9 @@ namespace torneTec.SetupGen.Helpers.SystemInfo
             try
             {
                 sysInfo = new SYSTEM_INFO();
-                GetSystemInfo(ref sysInfo);
+                // The native call reports the machine's processor, also to a 32-bit process on a
+                // 64-bit Windows, where GetSystemInfo reports the emulated x86.
+                GetNativeSystemInfo(ref sysInfo);
             }
             catch (Exception)
             {
