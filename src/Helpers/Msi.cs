@@ -68,8 +68,8 @@ namespace torneTec.SetupGen.Helpers
         [Flags]
         private enum LogAttributes : uint
         {
-            INSTALLLOGATTRIBUTES_APPEND = 0x00,
-            INSTALLLOGATTRIBUTES_FLUSHEACHLINE = 0x01
+            INSTALLLOGATTRIBUTES_APPEND = 0x01,
+            INSTALLLOGATTRIBUTES_FLUSHEACHLINE = 0x02
         }
 
         private enum MsiApplyPatchInstallType : uint
@@ -140,7 +140,7 @@ namespace torneTec.SetupGen.Helpers
             MSITRANSACTION_JOIN_EXISTING_EMBEDDEDUI = 0x02
         }
 
-        private enum MsiTransactionState : ulong
+        private enum MsiTransactionState : uint
         {
             MSITRANSACTIONSTATE_ROLLBACK = 0x00,
             MSITRANSACTIONSTATE_COMMIT = 0x01

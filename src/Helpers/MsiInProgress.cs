@@ -23,6 +23,7 @@ namespace torneTec.SetupGen.Helpers
                         ret = true;
                         break;
                     }
+                HKLMKey.Close();
             }
 
             return ret;
@@ -42,7 +43,10 @@ namespace torneTec.SetupGen.Helpers
             bool TimeOut = true; //return value: There really is a MSI
 
             if (checkIntervalInSeconds < 1 || checkIntervalInSeconds > 1000)  //Not a valid checkIntervalInSeconds
-                iterationCount = 1;                                           //there is no reason for not blocking
+            {
+                iterationCount = 1;                                           //one check, no blocking
+                checkIntervalInSeconds = 0;
+            }
 
             for (int Counter = 0; Counter < iterationCount; Counter++)        //loop iterationCount
             {

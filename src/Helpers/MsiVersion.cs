@@ -228,7 +228,7 @@ namespace torneTec.SetupGen.Helpers
         /// Returns the version as "major.minor.build.revision".
         /// </summary>
         /// <returns></returns>
-        public new string ToString()
+        public override string ToString()
         {
             var stringBuilder = new StringBuilder(MajorVersion.ToString());
 
@@ -330,7 +330,7 @@ namespace torneTec.SetupGen.Helpers
         {
             if (!(obj is MsiVersion))
             {
-                throw new System.ArgumentException("Parameter obj is not of type MsiVersion", "obj");
+                return (false);
             }
 
             if (null == obj)
@@ -351,7 +351,8 @@ namespace torneTec.SetupGen.Helpers
 
         public override int GetHashCode()
         {
-            int hash = base.GetHashCode();
+            // Equal versions give the same hash, as Equals compares the four parts.
+            int hash = ToString().GetHashCode();
             return hash;
         }
         #endregion

@@ -451,7 +451,7 @@ guint MsiBeginTransactionW(const uint16_t *name, guint attributes, guint *id, vo
     return rc;
 }
 
-guint MsiEndTransaction(unsigned long commit)
+guint MsiEndTransaction(guint commit)
 {
     lock_state();
     guint rc = ERROR_INVALID_HANDLE_STATE;

@@ -26,6 +26,16 @@ namespace torneTec.SetupGen.Tests.Helpers
             Assert.Throws<ArgumentException>(() => v.CompareTo(null));
         }
 
+        [Fact]
+        public void EqualVersionsAreOneKeyAndFormatAsTheirText()
+        {
+            var versions = new HashSet<MsiVersion> { new MsiVersion("1.2.3"), new MsiVersion("1.2.3.0") };
+            Assert.Single(versions);
+            Assert.False(new MsiVersion("1.2").Equals(null));
+            Assert.False(new MsiVersion("1.2").Equals("1.2.0.0"));
+            Assert.Equal("Version 1.2.0.0", string.Format("Version {0}", new MsiVersion("1.2")));
+        }
+
         [Theory]
         [InlineData("1.2.3.4.5")]
         [InlineData("v1.2")]

@@ -59,7 +59,7 @@ namespace torneTec.SetupGen.Tests.Helpers
             Registry.LocalMachine.DeleteSubKeyTree(inProgress, false);
             Assert.False(MsiInProgress.PollIsNoMsiInProgress(1, 30));
             Registry.LocalMachine.CreateSubKey(inProgress).Close();
-            Assert.True(MsiInProgress.PollIsNoMsiInProgress(0, 30));
+            Assert.True(MsiInProgress.PollIsNoMsiInProgress(-1, 30));
             var finish = new Thread(() => { Thread.Sleep(500); Registry.LocalMachine.DeleteSubKeyTree(inProgress); });
             finish.Start();
             Assert.False(MsiInProgress.PollIsNoMsiInProgress(1, 30));

@@ -28,8 +28,10 @@ namespace torneTec.SetupGen.Tests.Helpers
             Guid guid = Guid.NewGuid(), parsed;
             Assert.True(MsiGuid.IsGuid(guid.ToString("B").ToUpper(), out parsed));
             Assert.Equal(guid, parsed);
-            Assert.True(MsiGuid.IsGuid("{" + guid, out parsed));
+            Assert.True(MsiGuid.IsGuid(guid.ToString(), out parsed));
             Assert.Equal(guid, parsed);
+            Assert.False(MsiGuid.IsGuid("{" + guid, out parsed));
+            Assert.False(MsiGuid.IsGuid(guid + "}", out parsed));
             Assert.False(MsiGuid.IsGuid("(" + guid + ")", out parsed));
             Assert.Equal(Guid.Empty, parsed);
             Assert.False(MsiGuid.IsGuid(null, out parsed));

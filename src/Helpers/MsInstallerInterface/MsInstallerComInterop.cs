@@ -20,7 +20,7 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
         };
 
         //Required for MsiEndTransaction()
-        public enum MsiTransactionState : ulong
+        public enum MsiTransactionState : uint
         {
             MSITRANSACTIONSTATE_ROLLBACK = 0,
             MSITRANSACTIONSTATE_COMMIT = 1
@@ -82,11 +82,11 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
         public enum InstallLevel
         {
             /// <summary>
-            /// MAXIMUM is -1 because the parameter is a signed int.
+            /// MAXIMUM is the installer's highest level, 0xFFFF.
             /// </summary>
             INSTALLLEVEL_DEFAULT = 0,
             INSTALLLEVEL_MINIMUM = 1,
-            INSTALLLEVEL_MAXIMUM = -1
+            INSTALLLEVEL_MAXIMUM = 0xFFFF
         };
 
         //INSTALLMESSAGE_TYPE (bitfield)
@@ -123,8 +123,8 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
         /// </summary>
         [Flags] public enum LogAttributes : uint
         {
-            INSTALLLOGATTRIBUTES_APPEND = 0x00000000,
-            INSTALLLOGATTRIBUTES_FLUSHEACHLINE = 0x00000001
+            INSTALLLOGATTRIBUTES_APPEND = 0x00000001,
+            INSTALLLOGATTRIBUTES_FLUSHEACHLINE = 0x00000002
         };
 
         //The Microsoft Windows Installer Service can display dialog boxes for

@@ -497,7 +497,7 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
             // Rejected before any view is opened.
             if (MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly == cnMsiDBOpenMode)
             {
-                throw new InvalidOperationException("MsInstallerDbConnector is opened in read only mode. Can't modify table \"" + tableDefinition.TableName + "\".");
+                throw new InvalidOperationException("MsInstallerDbConnector is opened in read only mode. Can't modify table \"" + tableDefinition?.TableName + "\".");
             }
 
             try
@@ -575,13 +575,13 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
             }
             try
             {
-                // Commit runs before the database object is released. The finally clears state
-                // even if Commit throws, so the object counts as disposed either way.
+                // Commit runs before the database object is released. The finally releases it and
+                // clears state even if Commit throws, so the object counts as disposed either way.
                 this.MsInstallerDatabase.Commit();
-                if (Marshal.IsComObject(this.m_MsInstallerDatabase)) Marshal.FinalReleaseComObject(this.m_MsInstallerDatabase);
             }
             finally
             {
+                if (Marshal.IsComObject(this.m_MsInstallerDatabase)) Marshal.FinalReleaseComObject(this.m_MsInstallerDatabase);
                 this.MsInstallerDatabase = null;
                 // The installer goes last, after the database that was opened from it.
                 ReleaseMsInstallerInterface();

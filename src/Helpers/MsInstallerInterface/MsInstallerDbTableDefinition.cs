@@ -27,7 +27,7 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
             bRet = bRet && (columnTypes.Length == numColumns);
             if (!bRet)
             {
-                throw new ArgumentException("numColumns", "columnNames[] or columnTypes[] does not have numColumns elements.");
+                throw new ArgumentException("columnNames[] or columnTypes[] does not have numColumns elements.", "numColumns");
             }
 
             TableName = tableName;

@@ -272,6 +272,9 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                 {
                     msiFeature.Size = 0;
                 }
+                // An opened session is released and the UI level set back, as at the end.
+                if (null != session && System.Runtime.InteropServices.Marshal.IsComObject(session)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(session);
+                msInstallerConnector.MsInstaller.UILevel = MsiUILevel.msiUILevelHideCancel;
                 return;
             }
             foreach (MsiFeature msiFeature in featuresById.Values)
@@ -295,9 +298,16 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                 msiFeature.Size = featureSize;
             }
 			Log.Logger.Trace("DoAction InstallFinalize");
-            // This runs outside any try block, so an exception here propagates and skips the
-            // session release below.
-            session.DoAction("InstallFinalize");
+            // An exception here goes on to the caller after the session is released.
+            try
+            {
+                session.DoAction("InstallFinalize");
+            }
+            catch (Exception)
+            {
+                if (System.Runtime.InteropServices.Marshal.IsComObject(session)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(session);
+                throw;
+            }
 
             Log.Logger.Debug("Sleeping to let MSI finish.");
             System.Threading.Thread.Sleep(2000);

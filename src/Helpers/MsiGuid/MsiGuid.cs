@@ -7,11 +7,11 @@ namespace torneTec.SetupGen.Helpers.MsiGuid
     {
 
         /// <summary>
-        /// Accepts the 8-4-4-4-12 hex form, with optional braces; because each brace is optional on
-        /// its own, "{...", "...}" and unbraced forms all match.
+        /// Accepts the 8-4-4-4-12 hex form, with braces on both sides or on none; "{..." and "...}"
+        /// do not match.
         /// </summary>
         private static Regex isGuid =
-        new Regex("^(\\{){0,1}[0-9a-fA-F]{8}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{12}(\\}){0,1}$", RegexOptions.Compiled);
+        new Regex("^(\\{){0,1}[0-9a-fA-F]{8}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{4}\\-[0-9a-fA-F]{12}(?(1)\\})$", RegexOptions.Compiled);
 
         /// <summary>
         /// Null or non-matching input gives false together with Guid.Empty.
