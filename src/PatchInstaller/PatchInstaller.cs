@@ -1589,14 +1589,16 @@ namespace torneTec.SetupGen.PatchInstaller
 
             if (File.Exists(xmlFileToValidate) && !(String.IsNullOrEmpty(shemaResource)))
             {
+                XmlReader r = null;
+                XmlReader vr = null;
                 try
                 {
                     XmlReaderSettings settings = new XmlReaderSettings();
                     // The schema is loaded from an embedded string resource, not from a file.
-                    XmlReader r = XmlReader.Create(new System.IO.StringReader(shemaResource));
+                    r = XmlReader.Create(new System.IO.StringReader(shemaResource));
                     settings.Schemas.Add(null, r);
                     settings.ValidationType = ValidationType.Schema;
-                    XmlReader vr = XmlReader.Create(xmlFileToValidate, settings);
+                    vr = XmlReader.Create(xmlFileToValidate, settings);
                     XmlDocument document = new XmlDocument();
                     // The reader settings have no event handler, so a schema violation throws
                     // during Load. The catch then turns it into a false result.
@@ -1610,6 +1612,12 @@ namespace torneTec.SetupGen.PatchInstaller
                 {
                     Log.Logger.Error("XML validation failed: {0}", ex.Message);
                     validateSuccess = false;
+                }
+                finally
+                {
+                    // Both readers are closed also when Load throws, so the file is not kept open.
+                    if (null != r) r.Close();
+                    if (null != vr) vr.Close();
                 }
             }
             else
@@ -2945,8 +2953,8 @@ namespace torneTec.SetupGen.PatchInstaller
                     dr = UserInterface.MessageBoxes.AskForReboot(DoInstall);
                 }
             }
-            // Without a GUI, --noreboot always declines, whatever was decided above.
-            if (Options.ClOptions.NoGui && Options.ClOptions.NoReboot)
+            // --noreboot always declines, with or without a GUI, whatever was decided above.
+            if (Options.ClOptions.NoReboot)
             {
                 if (Options.ClOptions.IgnorePendingReboot)
                 {

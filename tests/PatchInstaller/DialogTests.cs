@@ -7,6 +7,7 @@ using torneTec.SetupGen.Bootstrapper.UserInterface.Forms;
 using torneTec.SetupGen.Helpers.Arp;
 using torneTec.SetupGen.PatchInstaller.CommandLine;
 using torneTec.SetupGen.PatchInstaller.torneTecPatch;
+using torneTec.SetupGen.PatchInstaller.UserInterface;
 using torneTec.SetupGen.PatchInstaller.UserInterface.Forms;
 using Xunit;
 using Program = torneTec.SetupGen.PatchInstaller.PatchInstaller;
@@ -96,6 +97,20 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
             });
             DialogResult result = Program.ShowLastMinuteInformationDialog((string)Isolated.Args[0]);
             Isolated.Return(new[] { result.ToString(), shown.Result });
+        }
+
+        [Fact]
+        public void BackgroundWindowIsClosedOnce()
+        {
+            Assert.True((bool)Isolated.Run(CloseBackgroundInDomain));
+        }
+
+        private static void CloseBackgroundInDomain()
+        {
+            BackgroundWindow.ShowBackgroundWindow();
+            BackgroundWindow.CloseForm();
+            BackgroundWindow.CloseForm();
+            Isolated.Return(null == BackgroundWindow.backgroundForm);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Reflection;
 using Microsoft.Win32;
 using torneTec.SetupGen.Helpers;
 using torneTec.SetupGen.Helpers.Arp;
+using torneTec.SetupGen.PatchInstaller.CommandLine;
 using torneTec.SetupGen.PatchInstaller.torneTecPatch;
 using torneTec.SetupGen.Tests.Helpers;
 using Xunit;
@@ -187,6 +188,29 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
             Assert.Equal(pairs.Select(p => p.ToString()), MsiProductCodePatchGuidPair.GetListFromString(patch.TornetecCreated).Select(p => p.ToString()));
             args = new object[] { main, "2.2", update, null, null };
             Assert.False((bool)Call("FindInstalledProductAndPatch", args));
+        }
+
+        [Fact]
+        public void NoRebootDeclinesTheRebootAlsoWithTheGui()
+        {
+            using (StandInScratch scratch = new StandInScratch())
+            {
+                try
+                {
+                    Assert.False((bool)Isolated.Run(RebootInDomain));
+                    Assert.False(File.Exists(Path.Combine(scratch.Folder, "exitwindows.log")));
+                }
+                finally
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\torneTec\_PendingReboot", false);
+                }
+            }
+        }
+
+        private static void RebootInDomain()
+        {
+            Options.ParseCommandLine(new[] { "--install", "X", "--noreboot" }, false);
+            Isolated.Return(Call("AskForAndInitiateSystemRebootNow"));
         }
 
         [Fact]

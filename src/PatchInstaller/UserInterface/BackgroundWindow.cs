@@ -86,10 +86,13 @@ public static class BackgroundWindow
     public static void CloseForm()
     {
         // Invoke blocks until Close has run on the form thread, so the reference is cleared only
-        // after the close. No null check guards this method, unlike the other entry points.
-        backgroundForm.Invoke(new AsyncCloseDelegate(AsyncCloseForm));
-        
-        backgroundForm = null;
+        // after the close. Without a form (never created, or closed before) nothing is done.
+        if (backgroundForm != null)
+        {
+            backgroundForm.Invoke(new AsyncCloseDelegate(AsyncCloseForm));
+
+            backgroundForm = null;
+        }
     }
     private static void AsyncCloseForm()
     {

@@ -9,8 +9,8 @@ namespace DevExpress.XtraPrinting.Native {
 		}
 		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) {
 			// The string shows the property type's display name in parentheses, whatever the value
-			// is. This needs a context with a PropertyDescriptor.
-			if(destinationType == typeof(string))
+			// is. Without a context with a PropertyDescriptor the base conversion is used.
+			if(destinationType == typeof(string) && context != null && context.PropertyDescriptor != null)
 				return string.Format("({0})", DisplayTypeNameHelper.GetDisplayTypeName(context.PropertyDescriptor.PropertyType));
 			else return base.ConvertTo(context, culture, value, destinationType);
 		}

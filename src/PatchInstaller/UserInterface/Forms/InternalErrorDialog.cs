@@ -219,7 +219,7 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface.Forms
             // The flag is set after the dialog closes, so any later call is only logged.
             if (true != PatchInstaller.MainResultErrorReported)
             {
-                if (null != BackgroundWindow.backgroundForm)
+                if (null != BackgroundWindow.backgroundForm && BackgroundWindow.backgroundForm.IsHandleCreated)
                 {
                     DialogResult result = (DialogResult)BackgroundWindow.backgroundForm.Invoke
                         (new AsyncShowInternalErrorDialogDelegate(AsyncShowInternalErrorDialog),
