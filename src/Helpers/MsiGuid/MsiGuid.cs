@@ -25,7 +25,7 @@ namespace torneTec.SetupGen.Helpers.MsiGuid
             {
                 if (isGuid.IsMatch(candidate))
                 {
-                    output = new Guid(candidate.Trim('{', '}'));
+                    output = new Guid(candidate);
                     isValid = true;
                 }
             }
