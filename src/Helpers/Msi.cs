@@ -322,7 +322,7 @@ namespace torneTec.SetupGen.Helpers
             {
                 Log.Logger.Trace("MsiApplyPatch returned ERROR_SUCCESS_REBOOT_INITIATED or ERROR_SUCCESS_REBOOT_REQUIRED. Setting the RebootNeeded property.");
                 rebootNeeded = true;
-                dwErrorCode = (UInt32)Constants.ERROR_SUCCESS;
+                dwErrorCode = Constants.ERROR_SUCCESS;
             }
             else
             {
@@ -360,7 +360,7 @@ namespace torneTec.SetupGen.Helpers
             {
                 Log.Logger.Trace("MsiRemovePatches returned ERROR_SUCCESS_REBOOT_INITIATED or ERROR_SUCCESS_REBOOT_REQUIRED. Setting the RebootNeeded property.");
                 rebootNeeded = true;
-                dwErrorCode = (UInt32)Constants.ERROR_SUCCESS;
+                dwErrorCode = Constants.ERROR_SUCCESS;
             }
             else
             {
@@ -399,7 +399,7 @@ namespace torneTec.SetupGen.Helpers
                 {
                     Log.Logger.Trace("MsiEndTransaction returned ERROR_SUCCESS_REBOOT_INITIATED or ERROR_SUCCESS_REBOOT_REQUIRED. Setting the RebootNeeded property.");
                     rebootNeeded = true;
-                    dwErrorCode = (UInt32)Constants.ERROR_SUCCESS;
+                    dwErrorCode = Constants.ERROR_SUCCESS;
                 }
                 else
                 {
@@ -437,7 +437,7 @@ namespace torneTec.SetupGen.Helpers
                 {
                     Log.Logger.Trace("MsiEndTransaction returned ERROR_SUCCESS_REBOOT_INITIATED or ERROR_SUCCESS_REBOOT_REQUIRED. Setting the RebootNeeded property.");
                     rebootNeeded = true;
-                    dwErrorCode = (UInt32)Constants.ERROR_SUCCESS;
+                    dwErrorCode = Constants.ERROR_SUCCESS;
                 }
                 else
                 {

@@ -133,7 +133,7 @@ namespace torneTec.SetupGen.Helpers
                 {
                     using (GZipStream gZipStream = new GZipStream(memoryStreamToCompress, CompressionMode.Compress, true))
                     {
-                        byte[] sourceAsByteArray = ToUnicodeByteArray(source.ToString());
+                        byte[] sourceAsByteArray = ToUnicodeByteArray(source);
                         gZipStream.Write(sourceAsByteArray, 0, sourceAsByteArray.Length);
                     }
                     memoryStreamCompressed = memoryStreamToCompress.ToArray();

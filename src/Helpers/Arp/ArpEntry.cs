@@ -418,7 +418,7 @@ namespace torneTec.SetupGen.Helpers.Arp
                     }
                 } // loop end for all registry values
             }
-            catch (ArpAccessException ae)
+            catch (ArpAccessException)
             {
                 // An ArpAccessException is rethrown unchanged, so the generic handler below does
                 // not wrap it a second time.
@@ -536,7 +536,7 @@ namespace torneTec.SetupGen.Helpers.Arp
                         }
                     }
                 }
-                catch (ArpAccessException ae)
+                catch (ArpAccessException)
                 {
                     throw;
                 }
@@ -583,7 +583,7 @@ namespace torneTec.SetupGen.Helpers.Arp
                 // This is reached only after every value has been written.
                 RegKeyExists = true;
             }
-            catch (ArpAccessException ae)
+            catch (ArpAccessException)
             {
                 throw;
             }
@@ -637,8 +637,8 @@ namespace torneTec.SetupGen.Helpers.Arp
                     for (int i = 0; i < installedInsatances.Length; i++)
                     {
                         string temp = installedInsatances[i];
-                        Helpers.Logging.Log.Logger.Trace("Compare subKeyName: {0} with ArpRegistryKeyName: {1}", ArpRegistryKeyName.ToString(), temp);
-                        if (temp.ToUpper().Equals(ArpRegistryKeyName.ToString().ToUpper()))
+                        Helpers.Logging.Log.Logger.Trace("Compare subKeyName: {0} with ArpRegistryKeyName: {1}", ArpRegistryKeyName, temp);
+                        if (temp.ToUpper().Equals(ArpRegistryKeyName.ToUpper()))
                         {
                             arpRegistryKey = uninstallRegKey.OpenSubKey(ArpRegistryKeyName);
                             isInstalled = true;
@@ -764,7 +764,7 @@ namespace torneTec.SetupGen.Helpers.Arp
                         }
                     }
                 }
-                catch (ArpAccessException ae)
+                catch (ArpAccessException)
                 {
                     throw;
                 }

@@ -180,7 +180,7 @@ namespace torneTec.SetupGen.Helpers.Logging
                     var versionInfo = FileVersionInfo.GetVersionInfo(dllFileInfo.FullName);
                     if (!String.IsNullOrEmpty(versionInfo.FileVersion))
                     {
-                        fileVersion = versionInfo.FileVersion.ToString();
+                        fileVersion = versionInfo.FileVersion;
                     }
 
                     Logger.Trace(@"File: ""{0}"" version: ""{1}""", dllFileInfo.FullName, fileVersion);
@@ -196,7 +196,7 @@ namespace torneTec.SetupGen.Helpers.Logging
                     var versionInfo = FileVersionInfo.GetVersionInfo(dllFileInfo.FullName);
                     if (!String.IsNullOrEmpty(versionInfo.FileVersion))
                     {
-                        fileVersion = versionInfo.FileVersion.ToString();
+                        fileVersion = versionInfo.FileVersion;
                     }
 
                     Logger.Trace(@"File: ""{0}"" version: ""{1}""", dllFileInfo.FullName, fileVersion);

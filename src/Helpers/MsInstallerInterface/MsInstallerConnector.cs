@@ -111,7 +111,7 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
                         throw new MsiAccessException("Timeout waiting for the MSI service to be ready.");
                     }
                     // Created only after the mutex check passed.
-                    this.m_MsInstaller = (Installer)new MsInstallerAutomationComInterop();
+                    this.m_MsInstaller = new MsInstallerAutomationComInterop();
                 }
                 catch (MsiAccessException)
                 {

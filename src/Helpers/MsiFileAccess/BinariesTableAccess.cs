@@ -52,22 +52,22 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                                   null,
                                   delegate(Record binariesRecord)
                                   {
-                                      string msiName = (string)binariesRecord[1];
+                                      string msiName = binariesRecord[1];
 
                                       if (msiName != name)
                                       {
                                           throw new torneTec.SetupGen.Helpers.MsInstallerInterface.MsiAccessException(string.Format("Binaries table \"{0}\" in MSI file \"{1}\": error reading entry \"{2}\".", BinariesTableName, cnMsiDB.MsiFile.FullName, name));
                                       }
 
-                                      int msiLength = (int)binariesRecord.get_IntegerData(3);
-                                      int dataLength = (int)binariesRecord.get_DataSize(2);
+                                      int msiLength = binariesRecord.get_IntegerData(3);
+                                      int dataLength = binariesRecord.get_DataSize(2);
 
                                       if (msiLength != dataLength)
                                       {
                                           throw new torneTec.SetupGen.Helpers.MsInstallerInterface.MsiAccessException(string.Format("Binaries table \"{0}\" in MSI file \"{1}\": length of entry \"{2}\" not in sync with actual length of data.", BinariesTableName, cnMsiDB.MsiFile.FullName, name));
                                       }
 
-                                      string msiDataString = (string)binariesRecord.ReadStream(2, msiLength, WindowsInstaller.MsiReadStream.msiReadStreamBytes);                        
+                                      string msiDataString = binariesRecord.ReadStream(2, msiLength, WindowsInstaller.MsiReadStream.msiReadStreamBytes);                        
 
                                         if (msiDataString.Length != msiLength)
                                       {
