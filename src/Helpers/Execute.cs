@@ -20,8 +20,7 @@ namespace torneTec.SetupGen.Helpers
         /// </summary>
         public static int ExecuteCommand(FileInfo execFile, string cmdlineParameters, out string output)
         {
-            int exitCode = ExecuteCommandEx(execFile, cmdlineParameters, false, out output);
-            return exitCode;
+            return ExecuteCommandEx(execFile, cmdlineParameters, false, out output);
         }
 
         /// <summary>

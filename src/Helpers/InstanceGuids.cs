@@ -91,8 +91,7 @@ namespace torneTec.SetupGen.Helpers
             string guidStr = guid.ToString().ToUpper();
             // Example: "...-0123456789AB" with 'C' gives "...-0123456789AC".
             guidStr = guidStr.Substring(0, guidStr.Length - 1) + digit;
-            Guid g = new Guid(guidStr);
-            return g;
+            return new Guid(guidStr);
         }
         /// <summary>
         /// This function replaces the last digit of the product code (a guid) provided with the char provided.

@@ -490,9 +490,7 @@ namespace torneTec.SetupGen.Helpers
             }
 
             // The version structure has no patch field, so 0 is passed for it.
-            MsiVersion ret = new MsiVersion(version.dwMajorVersion, version.dwMinorVersion, version.dwBuildNumber, 0 /*patch*/);
-
-            return ret;
+            return new MsiVersion(version.dwMajorVersion, version.dwMinorVersion, version.dwBuildNumber, 0 /*patch*/);
         }
     }
 }

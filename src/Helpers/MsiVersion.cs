@@ -241,8 +241,7 @@ namespace torneTec.SetupGen.Helpers
             stringBuilder.Append(VersionSeparatorChar);
             stringBuilder.Append(RevisionNumber.ToString());
 
-            string retString = stringBuilder.ToString();
-            return retString;
+            return stringBuilder.ToString();
         }
 
         // Comparation
@@ -352,8 +351,7 @@ namespace torneTec.SetupGen.Helpers
         public override int GetHashCode()
         {
             // Equal versions give the same hash, as Equals compares the four parts.
-            int hash = ToString().GetHashCode();
-            return hash;
+            return ToString().GetHashCode();
         }
         #endregion
 
@@ -395,8 +393,7 @@ namespace torneTec.SetupGen.Helpers
             MsiVersion other = (MsiVersion) obj;
             // Delegates to Compare, so CompareTo, Compare and the operators always order versions
             // the same way.
-            int res = MsiVersion.Compare(this,other);
-            return (res);
+            return MsiVersion.Compare(this,other);
         }
 
         #endregion

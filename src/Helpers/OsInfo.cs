@@ -112,8 +112,7 @@ namespace torneTec.SetupGen.Helpers
         public static string GetSP()
         {
             // Empty string when no service pack is installed, e.g. Windows 7 with no service pack.
-            string sp = Environment.OSVersion.ServicePack;
-            return sp;
+            return Environment.OSVersion.ServicePack;
         }
         // constants used for comparison      
         public static readonly int Unknown = 0;

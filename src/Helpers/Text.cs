@@ -90,12 +90,8 @@ namespace torneTec.SetupGen.Helpers
         public static byte[] ToUnicodeByteArray(string characters)
         {
             UnicodeEncoding encoding = new UnicodeEncoding(false, true, true);
-            int byteCount = encoding.GetByteCount(characters);
 
-            byte[] byteArray = new byte[byteCount];
-            byteArray = encoding.GetBytes(characters);
-
-            return byteArray;
+            return encoding.GetBytes(characters);
         }
 
         /// <summary>
@@ -109,9 +105,7 @@ namespace torneTec.SetupGen.Helpers
         {
             UnicodeEncoding encoding = new UnicodeEncoding(false, true, true);
 
-            string unicodeString = encoding.GetString(bytes, 0, length);
-
-            return unicodeString;
+            return encoding.GetString(bytes, 0, length);
         }
 
     //////////////////////////////////////////////////////////////////////////////
@@ -139,9 +133,7 @@ namespace torneTec.SetupGen.Helpers
                     memoryStreamCompressed = memoryStreamToCompress.ToArray();
                 }
 
-                String returnString = Convert.ToBase64String(memoryStreamCompressed, Base64FormattingOptions.InsertLineBreaks);
-
-                return returnString;
+                return Convert.ToBase64String(memoryStreamCompressed, Base64FormattingOptions.InsertLineBreaks);
             }
             catch (Exception e)
             {
@@ -190,9 +182,7 @@ namespace torneTec.SetupGen.Helpers
                         }
                     }
 
-                    String returnString = FromUnicodeByteArray(uncompressedData, uncompressedDataLength);
-
-                    return returnString;
+                    return FromUnicodeByteArray(uncompressedData, uncompressedDataLength);
                 }
             }
             catch (Exception e)

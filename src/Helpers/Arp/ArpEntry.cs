@@ -56,9 +56,7 @@ namespace torneTec.SetupGen.Helpers.Arp
             {
                 // Only the presence of "InactiveInstance" counts. Its data and type are ignored,
                 // so even "0" or an empty string marks the entry inactive.
-                bool boolTemp = Values.ContainsKey("InactiveInstance");
-                if (boolTemp) return false;
-                return true;
+                return !Values.ContainsKey("InactiveInstance");
             }
         }
 

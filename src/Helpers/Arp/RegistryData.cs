@@ -141,9 +141,7 @@ namespace torneTec.SetupGen.Helpers.Arp
         /// <returns>New MsiProductCodePatchGuidPair</returns>
         public static MsiProductCodePatchGuidPair FromString(string combined)
         {
-            MsiProductCodePatchGuidPair _result = new MsiProductCodePatchGuidPair(combined);
-
-            return (_result);
+            return new MsiProductCodePatchGuidPair(combined);
         }
 
         /// <summary>

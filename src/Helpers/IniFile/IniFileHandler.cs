@@ -50,20 +50,12 @@ Version=12.0
         // methods
         public Section GetSection(string name)
         {
-            Section result = null;
-
-            result = this.Sections.GetSection(name);
-
-            return result;
+            return this.Sections.GetSection(name);
         }
 
         public Section GetSection(int index)
         {
-            Section result = null;
-
-            result = this.Sections.GetSection(index);
-
-            return result;
+            return this.Sections.GetSection(index);
         }
 
         /// <summary>

@@ -30,14 +30,12 @@ namespace torneTec.SetupGen.Helpers.IniFile
         public Section GetSection(string name)
         {
             // Returns null when no section has that name.
-            Section stuff = (Section)BaseGet(name);
-            return stuff;
+            return (Section)BaseGet(name);
         }
 
         public Section GetSection(int index)
         {
-            Section stuff = (Section)BaseGet(index);
-            return stuff;
+            return (Section)BaseGet(index);
         }
     }
 }

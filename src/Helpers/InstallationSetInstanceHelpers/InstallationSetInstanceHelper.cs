@@ -29,20 +29,14 @@ namespace torneTec.SetupGen.Helpers.InstallationSetInstanceHelpers
                     // Each Product must have Version, MajorVersion, MinorVersion and BuildVersion
                     // attributes; if one is missing, the resulting null access aborts the whole
                     // update.
-                    bool bOk = !String.IsNullOrEmpty(xmlProduct.Attributes["Version"].InnerText);
-                    if (!bOk)
+                    if (String.IsNullOrEmpty(xmlProduct.Attributes["Version"].InnerText))
                     {
                         bAddedVersionString = true;
                         XmlAttribute xmlVersion = xmlProduct.Attributes["Version"];
-                        string major = String.Empty;
-                        string minor = String.Empty;
-                        string patch = String.Empty;
-                        string build = String.Empty;
-                        string patchversion = String.Empty;
-                        major = xmlProduct.Attributes["MajorVersion"].InnerText;
-                        minor = xmlProduct.Attributes["MinorVersion"].InnerText;
-                        patch = xmlProduct.Attributes["MaintenanceVersion"].InnerText;
-                        build = xmlProduct.Attributes["BuildVersion"].InnerText;
+                        string major = xmlProduct.Attributes["MajorVersion"].InnerText;
+                        string minor = xmlProduct.Attributes["MinorVersion"].InnerText;
+                        string patch = xmlProduct.Attributes["MaintenanceVersion"].InnerText;
+                        string build = xmlProduct.Attributes["BuildVersion"].InnerText;
                         Log.Logger.Trace("MajorVersion: {0}, MinorVersion: {1}, MaintenanceVersion: {2}, BuildVersion: {3}", new object[] { major, minor, patch, build });
                         StringBuilder sb = new StringBuilder();
                         sb.Append(major);
@@ -64,23 +58,19 @@ namespace torneTec.SetupGen.Helpers.InstallationSetInstanceHelpers
                         // the earlier one is kept.
                         DateTime dtLastAppliedPatch = DateTime.Parse("01.01.2000 00:00:00");
                         string lastAppliedPatch = String.Empty;
-                        string thirdPartPatchString = String.Empty;
                         foreach (XmlNode xmlPatch in xmlPatchVersion)
                         {
-                            string appliedPatchDate = String.Empty;
                             // Every child node must carry Date and Version attributes; otherwise
                             // the update fails.
-                            appliedPatchDate = xmlPatch.Attributes["Date"].InnerText;
+                            string appliedPatchDate = xmlPatch.Attributes["Date"].InnerText;
                             DateTime dtAppliedPatchDate = DateTime.Parse(appliedPatchDate);
-                            bOk = DateTime.Compare(dtAppliedPatchDate, dtLastAppliedPatch) <= 0;
-                            if (!bOk)
+                            if (DateTime.Compare(dtAppliedPatchDate, dtLastAppliedPatch) > 0)
                             {
                                 dtLastAppliedPatch = dtAppliedPatchDate;
                                 lastAppliedPatch = xmlPatch.Attributes["Version"].InnerText;
                             }
                         }
-                        bOk = String.IsNullOrEmpty(lastAppliedPatch);
-                        if (!bOk)
+                        if (!String.IsNullOrEmpty(lastAppliedPatch))
                         {
                             // The patch version is appended with no separator, so "5.2" plus ".1"
                             // gives "5.2.1".
@@ -89,8 +79,7 @@ namespace torneTec.SetupGen.Helpers.InstallationSetInstanceHelpers
                         xmlVersion.InnerText = sb.ToString();
                     }
                 }
-                bool bNothingAdded = !bAddedVersionString;
-                if (!bNothingAdded)
+                if (bAddedVersionString)
                 {
                     xmlDocISIInfo.Save(xmlISIFile);
                 }

@@ -142,12 +142,8 @@ namespace torneTec.SetupGen.Helpers.Parser
         public static byte[] ToUnicodeByteArray(string characters)
         {
             UnicodeEncoding encoding = new UnicodeEncoding(false, true, true);
-            int byteCount = encoding.GetByteCount(characters);
 
-            byte[] byteArray = new byte[byteCount];
-            byteArray = encoding.GetBytes(characters);
-
-            return byteArray;
+            return encoding.GetBytes(characters);
         }
 
         /// <summary>
@@ -162,9 +158,7 @@ namespace torneTec.SetupGen.Helpers.Parser
         {
           UnicodeEncoding encoding = new UnicodeEncoding(false, true, true);
 
-          string unicodeString = encoding.GetString(bytes, 0, length);
-      
-          return unicodeString;
+          return encoding.GetString(bytes, 0, length);
         }
     }
 }
