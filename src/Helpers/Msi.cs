@@ -188,7 +188,7 @@ namespace torneTec.SetupGen.Helpers
                 // The log setting applies to installer calls made later by this process, so it
                 // must run before the transaction and patch calls.
                 UInt32 dwErrorCode = MsiEnableLog(dwMode, strLogFile, wAttributes);
-                if (0 == dwErrorCode)
+                if (Constants.ERROR_SUCCESS == dwErrorCode)
                 {
                     Log.Logger.Info(string.Format("Setting the MSI logfile to \"{0}\".", strLogFile));
                 }
@@ -236,7 +236,7 @@ namespace torneTec.SetupGen.Helpers
                     + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".log";
 
                 UInt32 dwErrorCode = MsiEnableLog(dwMode, strLogFile, wAttributes);
-                if (0 == dwErrorCode)
+                if (Constants.ERROR_SUCCESS == dwErrorCode)
                 {
                     Log.Logger.Info(string.Format("Setting the MSI logfile to \"{0}\".", strLogFile));
                 }
@@ -408,7 +408,7 @@ namespace torneTec.SetupGen.Helpers
 
                 // The check comes after the reboot fold, so a reboot result is logged as a
                 // successful commit.
-                if (0 == dwErrorCode)
+                if (Constants.ERROR_SUCCESS == dwErrorCode)
                 {
                     Log.Logger.Trace("MsiEndTransaction: commit successful");
                 }
@@ -444,7 +444,7 @@ namespace torneTec.SetupGen.Helpers
                     rebootNeeded = false;
                 }
 
-                if (0 == dwErrorCode)
+                if (Constants.ERROR_SUCCESS == dwErrorCode)
                 {
                     Log.Logger.Trace("MsiEndTransaction(rollback): successful");
                 }

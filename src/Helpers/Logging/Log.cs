@@ -58,18 +58,18 @@ namespace torneTec.SetupGen.Helpers.Logging
 
                 // Step 2. Create targets and add them to the configuration
                 FileTarget loggingTarget = new FileTarget();
-                config.AddTarget("LogToFile", loggingTarget);
+                config.AddTarget(Constants.LogToFileConfigTargetName, loggingTarget);
 
                 // Configure log file events
 
-                loggingTarget.Name = "LogToFile";
+                loggingTarget.Name = Constants.LogToFileConfigTargetName;
                 loggingTarget.Layout = "${counter:sequence=LogToFile:padding=5:fixedLength=true} " +
                                        "${longdate} " +
                                        "${level:uppercase=true:padding=-5:fixedLength=true} " +
                                        "${callsite}:${literal:text=\t;} ${message}";
 
-                loggingTarget.FileName = "${tempdir}/torneTecInstaller/torneTecInstaller.log";
-                loggingTarget.Encoding = Encoding.GetEncoding("utf-8");
+                loggingTarget.FileName = Constants.LogToFileConfigFileName;
+                loggingTarget.Encoding = Encoding.GetEncoding(Constants.LogToFileConfigEncoding);
 
                 // Configuration of the rules on where to log
 
@@ -81,12 +81,10 @@ namespace torneTec.SetupGen.Helpers.Logging
 
                 // Console logging
                 ConsoleTarget consoleTarget = new ConsoleTarget();
-                config.AddTarget("Console", consoleTarget);
+                config.AddTarget(Constants.LogToConsoleConfigTargetName, consoleTarget);
 
-                consoleTarget.Name = "Console";
-                consoleTarget.Layout = "${date:format=HH\\:mm\\:ss} " +
-                                       "${level:uppercase=true:padding=-5:fixedLength=true} " +
-                                       "${callsite}: ${message}";
+                consoleTarget.Name = Constants.LogToConsoleConfigTargetName;
+                consoleTarget.Layout = Constants.LogToConsoleConfigLayout;
                 consoleTarget.Error = true;
 
                 rule = new LoggingRule("*", Constants.LogToConsoleConfigMinLevel, consoleTarget);
@@ -97,7 +95,7 @@ namespace torneTec.SetupGen.Helpers.Logging
             }
             else
             {
-                var fileTarget = config.FindTargetByName("LogToFile") as FileTarget;
+                var fileTarget = config.FindTargetByName(Constants.LogToFileConfigTargetName) as FileTarget;
 
                 if (null != fileTarget)   // Ensure the logging to file name
                 {
@@ -217,7 +215,7 @@ namespace torneTec.SetupGen.Helpers.Logging
         {
             LoggingConfiguration logConfig = NLog.LogManager.Configuration;
 
-            Target existingLogFileTarget = logConfig.FindTargetByName("LogToFile");
+            Target existingLogFileTarget = logConfig.FindTargetByName(Constants.LogToFileConfigTargetName);
             bool redirectingWasSuccessful = false;
             string oldFileName = null;
 

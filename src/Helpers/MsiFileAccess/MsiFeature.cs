@@ -75,7 +75,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                 // Example: "_0123456789abcdef0123456789ABCDEF0001" captures the 32 hex digits,
                 // which give Guid 01234567-89ab-cdef-0123-456789abcdef. The trailing 4 digits are
                 // discarded.
-                Match match = Regex.Match(featureId, @"^_([0-9a-fA-F]{32})[0-9]{4}$");
+                Match match = Regex.Match(featureId, MsiContainerConstants.FeatureIDToGuidRegex);
                 if (match.Success)
                 {
                     string s = match.Groups[1].ToString();

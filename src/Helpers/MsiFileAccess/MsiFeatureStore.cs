@@ -173,7 +173,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
 
             try
             {
-                cnMsiDB.ReadTable(FeatureTableFormat, "SELECT * FROM `Feature`", null, recordHandler);
+                cnMsiDB.ReadTable(FeatureTableFormat, MsiContainerConstants.FeaturesTableSqlSelectAll, null, recordHandler);
             }
             catch (Exception ex)
             {

@@ -111,7 +111,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                 {
                     // The Property table is read first and the CustomAction table second. The two
                     // fill different dictionaries, so neither pass overwrites the other.
-                    cnMsiDB.ReadTable(MsiContainerConstants.PropertyTableFormat, "SELECT * FROM `Property`", null, recordHandler_Property);
+                    cnMsiDB.ReadTable(MsiContainerConstants.PropertyTableFormat, MsiContainerConstants.PropertyTableSqlSelectAll, null, recordHandler_Property);
                 }
                 catch (Exception ex)
                 {
@@ -134,7 +134,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                         // The suffix must be uppercase letters, digits or underscore;
                         // "SetDirINSTALLDIR" gives "INSTALLDIR", while a lowercase suffix does not
                         // match.
-                        m = Regex.Match(action_Name, @"^SetDir([A-Z0-9_]+)$");
+                        m = Regex.Match(action_Name, MsiContainerConstants.CustomActionNameToSetDirPropertyNameRegex);
                         if (m.Success)
                         {
                             string specialProperty = m.Groups[1].ToString();
@@ -143,7 +143,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
                             AddSpecialProperty(specialProperty, specialValue);
                         }
 
-                        m = Regex.Match(action_Name, @"^SetGuiProp([A-Z0-9_]+)$");
+                        m = Regex.Match(action_Name, MsiContainerConstants.CustomActionNameToSetGuiPropPropertyNameRegex);
                         if (m.Success)
                         {
                             string specialProperty = m.Groups[1].ToString();
@@ -157,7 +157,7 @@ namespace torneTec.SetupGen.Helpers.MsiFileAccess
 
                 try
                 {
-                    cnMsiDB.ReadTable(MsiContainerConstants.CustomActionTableFormat, "SELECT * FROM `CustomAction`", null, recordHandler_CustomAction);
+                    cnMsiDB.ReadTable(MsiContainerConstants.CustomActionTableFormat, MsiContainerConstants.CustomActionTableSqlSelectAll, null, recordHandler_CustomAction);
                 }
                 catch (Exception ex)
                 {
