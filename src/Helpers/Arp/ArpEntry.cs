@@ -66,10 +66,10 @@ namespace torneTec.SetupGen.Helpers.Arp
             {
                 // Returns null unless the value exists, is a REG_SZ and has data. A REG_EXPAND_SZ
                 // InstallLocation read from the registry therefore yields null.
-                bool boolTemp = Values.ContainsKey("InstallLocation") &&                         // if key exists
+                bool hasStringData = Values.ContainsKey("InstallLocation") &&                         // if key exists
                                 Microsoft.Win32.RegistryValueKind.String == Values["InstallLocation"].kind &&    // and value type is string
                                 null != Values["InstallLocation"].data;                                          // and data is not null
-                if (!boolTemp)
+                if (!hasStringData)
                 {
                     return null;
                 }
@@ -86,10 +86,10 @@ namespace torneTec.SetupGen.Helpers.Arp
             {
                 // This is the marker that the write and remove methods look for before touching an
                 // existing key. Here it is only returned when it is a non-null REG_SZ.
-                bool boolTemp = Values.ContainsKey("torneTecCreated") &&                         // if key exists
+                bool hasStringData = Values.ContainsKey("torneTecCreated") &&                         // if key exists
                                 Microsoft.Win32.RegistryValueKind.String == Values["torneTecCreated"].kind &&    // and value type is string
                                 null != Values["torneTecCreated"].data;                                          // and data is not null
-                if (!boolTemp)
+                if (!hasStringData)
                 {
                     return null;
                 }
@@ -631,12 +631,12 @@ namespace torneTec.SetupGen.Helpers.Arp
                     bool isInstalled = false;
                     // The name is matched against the existing subkeys without regard to case
                     // before the key is opened. A missing entry returns quietly.
-                    string[] installedInsatances = uninstallRegKey.GetSubKeyNames();
-                    for (int i = 0; i < installedInsatances.Length; i++)
+                    string[] installedInstances = uninstallRegKey.GetSubKeyNames();
+                    for (int i = 0; i < installedInstances.Length; i++)
                     {
-                        string temp = installedInsatances[i];
-                        Helpers.Logging.Log.Logger.Trace("Compare subKeyName: {0} with ArpRegistryKeyName: {1}", ArpRegistryKeyName, temp);
-                        if (temp.ToUpper().Equals(ArpRegistryKeyName.ToUpper()))
+                        string subKeyName = installedInstances[i];
+                        Helpers.Logging.Log.Logger.Trace("Compare subKeyName: {0} with ArpRegistryKeyName: {1}", ArpRegistryKeyName, subKeyName);
+                        if (subKeyName.ToUpper().Equals(ArpRegistryKeyName.ToUpper()))
                         {
                             arpRegistryKey = uninstallRegKey.OpenSubKey(ArpRegistryKeyName);
                             isInstalled = true;

@@ -118,8 +118,8 @@ namespace torneTec.SetupGen.Helpers.MsInstallerInterface
         };
 
         /// <summary>
-        /// APPEND is 0, so it is what you get when no bit is set, and HasFlag(APPEND) is always
-        /// true. FLUSHEACHLINE is the only bit that can be tested.
+        /// APPEND and FLUSHEACHLINE are separate bits; with APPEND unset an existing log file is
+        /// overwritten.
         /// </summary>
         [Flags] public enum LogAttributes : uint
         {
