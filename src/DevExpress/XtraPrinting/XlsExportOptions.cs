@@ -16,7 +16,7 @@ namespace DevExpress.XtraPrinting {
 		/// The initializer does not pass through ValidSheetName, and no constructor sets the sheet
 		/// name, so new instances start with this value.
 		/// </summary>
-		private string sheetName = "Sheet1";
+		private string sheetName = DefaultSheetName;
 		private bool ignore256ColumnsLimit;
 		private bool ignore65536RowsLimit;
 
@@ -29,7 +29,7 @@ namespace DevExpress.XtraPrinting {
 		/// <summary>
 		/// Longest sheet name kept, in characters; longer names are cut to this length.
 		/// </summary>
-		private static readonly byte validLength=(byte)31;
+		private static readonly byte validLength=31;
 		/// <summary>
 		/// Removes the listed characters first, then truncates, so the result holds up to 31
 		/// allowed characters. For example, "Q1/Q2 [draft]" becomes "Q1Q2 draft", and a
@@ -42,8 +42,8 @@ namespace DevExpress.XtraPrinting {
 					name = name.Replace(symbol, string.Empty);
 				}
 			}
-			if(name.Length > ((int)validLength)) {
-				name = name.Substring(0, (int)validLength);
+			if(name.Length > validLength) {
+				name = name.Substring(0, validLength);
 			}
 			// Catches names that end up empty, including names made only of removed characters.
 			// Those become "Sheet1".
@@ -100,7 +100,7 @@ DXDisplayName(typeof(ResFinder), "PropertyNamesRes", "DevExpress.XtraPrinting.Xl
 		/// </summary>
 		[
 DXDisplayName(typeof(ResFinder), "PropertyNamesRes", "DevExpress.XtraPrinting.XlsExportOptions.SheetName"), Localizable(true),
-		DefaultValue("Sheet1"),
+		DefaultValue(DefaultSheetName),
 		Description("Gets or sets a name of the sheet in the created XLS file, to which a document is exported.")
 		]
 		public string SheetName {
