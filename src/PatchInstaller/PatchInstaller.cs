@@ -167,17 +167,17 @@ namespace torneTec.SetupGen.PatchInstaller
             Console.WriteLine("Starting torneTec Setup");
 
             // set new log file for PatchInstaller
-            string miLogLocation = Filesystem.EndWithPathSeperator(Path.GetTempPath()) + @"torneTecInstallerUpdate\torneTecInstaller.log";
-            Log.SetNewLoggingFile(miLogLocation);
+            string patchInstallerLogLocation = Filesystem.EndWithPathSeperator(Path.GetTempPath()) + @"torneTecInstallerUpdate\torneTecInstaller.log";
+            Log.SetNewLoggingFile(patchInstallerLogLocation);
 
-            bool fOk;
-            Mutex mutexPatchInstaller1;
+            bool mutexCreated;
+            Mutex mutexPatchInstaller;
             int rc = 0;
             // The named mutex lets only one PatchInstaller run at a time. A second process gets
-            // fOk == false and exits with -1 without touching any product.
-            using (mutexPatchInstaller1 = new Mutex(true, "nameMutexPatchInstaller", out fOk))
+            // mutexCreated == false and exits with -1 without touching any product.
+            using (mutexPatchInstaller = new Mutex(true, "nameMutexPatchInstaller", out mutexCreated))
             {
-                if (fOk)
+                if (mutexCreated)
                 {
                     try
                     {
@@ -559,13 +559,13 @@ namespace torneTec.SetupGen.PatchInstaller
                                 Log.Logger.Info("Close the following program first: {0}", m);
                                 stringBuilderRunningProgramms.Append(m + Environment.NewLine);
                             }
-                            DialogResult dRes = UserInterface.MessageBoxes.MainErrorMessageBox(
+                            DialogResult runningProgramsDialogResult = UserInterface.MessageBoxes.MainErrorMessageBox(
                             stringBuilderRunningProgramms.ToString(),
                             UserInterface.Forms.Properties.Resources.Title_RunningPrograms,
                             MessageBoxButtons.OKCancel,
                             MessageBoxIcon.Exclamation
                             );
-                            if (DialogResult.Cancel == dRes)
+                            if (DialogResult.Cancel == runningProgramsDialogResult)
                             {
                                 Log.Logger.Info("User calcelled Setup.");
                                 return mainPatchGuid;
@@ -697,14 +697,14 @@ namespace torneTec.SetupGen.PatchInstaller
                     if (!installedProduct.IsActiveInstance)
                     {
                         string path = "Unknown";
-                        string pathFromA = installedProduct.InstallLocation;
-                        if (!String.IsNullOrEmpty(pathFromA))
-                        { path = pathFromA; }
-                        string msg2 = string.Format(UserInterface.Forms.Properties.Resources.Msg_Patch_Set_Not_Active, path, installedProduct.ArpRegistryKeyName);
-                        Log.Logger.Error(msg2);
+                        string installLocation = installedProduct.InstallLocation;
+                        if (!String.IsNullOrEmpty(installLocation))
+                        { path = installLocation; }
+                        string notActiveMessage = string.Format(UserInterface.Forms.Properties.Resources.Msg_Patch_Set_Not_Active, path, installedProduct.ArpRegistryKeyName);
+                        Log.Logger.Error(notActiveMessage);
                         if (!Options.ClOptions.NoGui)
                         {
-                            MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, msg2, UserInterface.Forms.Properties.Resources.Title_TornetecPatch, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, notActiveMessage, UserInterface.Forms.Properties.Resources.Title_TornetecPatch, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         }
                         // continue Silently if no Gui
                         PatchInstaller.MainResultError = false;
@@ -718,8 +718,8 @@ namespace torneTec.SetupGen.PatchInstaller
                     UserInterface.BackgroundWindow.SetProgressBarActivity(UserInterface.Forms.Properties.Resources.BackgroundWindow_Activity_CollectingUserInput);
                     if (!Options.ClOptions.NoGui)
                     {
-                        DialogResult dResult = ShowPatchInstallerWelcomeDialog();
-                        if (DialogResult.Cancel == dResult)
+                        DialogResult welcomeDialogResult = ShowPatchInstallerWelcomeDialog();
+                        if (DialogResult.Cancel == welcomeDialogResult)
                         {
                             Console.WriteLine("User cancelled torneTec Setup.");
                             Log.Logger.Trace("User cancelled torneTec Setup.");
@@ -891,14 +891,14 @@ namespace torneTec.SetupGen.PatchInstaller
                         if (!installedProduct.IsActiveInstance)
                         {
                             string path = "Unknown";
-                            string pathFromA = mainProductUninstall.InstallLocation;
-                            if (!String.IsNullOrEmpty(pathFromA))
-                            { path = pathFromA; }
-                            string msg2 = string.Format(UserInterface.Forms.Properties.Resources.Msg_Patch_Set_Not_Active, path, installedProduct.ArpRegistryKeyName);
-                            Log.Logger.Error(msg2);
+                            string installLocation = mainProductUninstall.InstallLocation;
+                            if (!String.IsNullOrEmpty(installLocation))
+                            { path = installLocation; }
+                            string notActiveMessage = string.Format(UserInterface.Forms.Properties.Resources.Msg_Patch_Set_Not_Active, path, installedProduct.ArpRegistryKeyName);
+                            Log.Logger.Error(notActiveMessage);
                             if (!Options.ClOptions.NoGui)
                             {
-                                MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, msg2, UserInterface.Forms.Properties.Resources.Title_TornetecPatch, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                                MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, notActiveMessage, UserInterface.Forms.Properties.Resources.Title_TornetecPatch, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             }
                             // continue Silently if no Gui
                             PatchInstaller.MainResultError = false;
@@ -906,12 +906,12 @@ namespace torneTec.SetupGen.PatchInstaller
                         }
 
                         // Ask user for uninstall confirmation
-                        DialogResult confrimUninstallDlgResult = DialogResult.Yes;
+                        DialogResult confirmUninstallDialogResult = DialogResult.Yes;
                         if (!Options.ClOptions.NoGui)
                         {
                             UserInterface.BackgroundWindow.SetProgressBarActivity(UserInterface.Forms.Properties.Resources.BackgroundWindow_Activity_CollectingUserInput);
-                            DialogResult dResult = ShowPatchInstallerWelcomeDialog();
-                            if (DialogResult.Cancel == dResult)
+                            DialogResult welcomeDialogResult = ShowPatchInstallerWelcomeDialog();
+                            if (DialogResult.Cancel == welcomeDialogResult)
                             {
                                 Log.Logger.Trace("User cancelled torneTec Setup.");
                                 PatchInstaller.MainResultError = false;
@@ -931,14 +931,14 @@ namespace torneTec.SetupGen.PatchInstaller
                             sbPatchToUnInstall.Append(Environment.NewLine);
                             sbPatchToUnInstall.Append(UserInterface.Forms.Properties.Resources.Boottrapper_Uninstall_ConfirmUninstallPatch_Text);
 
-                            confrimUninstallDlgResult = MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm,
+                            confirmUninstallDialogResult = MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm,
                             sbPatchToUnInstall.ToString(),
                             UserInterface.Forms.Properties.Resources.Boottrapper_Uninstall_ConfirmUninstall_Caption,
                             MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
                         }
 
                         // Uninstall has been cancellend in Gui by user
-                        if (DialogResult.No == confrimUninstallDlgResult)
+                        if (DialogResult.No == confirmUninstallDialogResult)
                         {
                             Log.Logger.Info("User has cancelled the uninstall.");
 
@@ -1037,9 +1037,9 @@ namespace torneTec.SetupGen.PatchInstaller
                             var products = FindAllCompatibleInstallations(patchDescr);
                             // The first match only fills the title label. The loop does nothing
                             // else.
-                            foreach (KeyValuePair<ArpMainEntry, PatchDescriptionPatch> fndMainProd in products)
+                            foreach (KeyValuePair<ArpMainEntry, PatchDescriptionPatch> foundMainProduct in products)
                             {
-                                if (fndMainProd.Key != null)
+                                if (foundMainProduct.Key != null)
                                 {
                                     string patchInstallationInfoName = patchDescr.PatchVersion.InstallationInfoName;
                                     UserInterface.BackgroundWindow.backgroundForm.lblDisplaynameSetupInfo.Text = patchInstallationInfoName;
@@ -1051,24 +1051,24 @@ namespace torneTec.SetupGen.PatchInstaller
                             mainPatchGuid = patchDescr.PatchVersion.MainPatchGuid;                    
 
 
-                            bool fOkLast = false;
+                            bool lastMinuteInfoConfirmed = false;
                             if (!Options.ClOptions.NoGui)
                             {
                                 // The welcome and readme dialogs repeat while the readme dialog
                                 // returns Retry, which is its back button.
-                                while (!fOkLast)
+                                while (!lastMinuteInfoConfirmed)
                                 {
-                                    DialogResult showLa = DialogResult.OK;
+                                    DialogResult lastMinuteInfoResult = DialogResult.OK;
 
-                                    DialogResult dResult = ShowPatchInstallerWelcomeDialog();
-                                    if (DialogResult.Cancel == dResult)
+                                    DialogResult welcomeDialogResult = ShowPatchInstallerWelcomeDialog();
+                                    if (DialogResult.Cancel == welcomeDialogResult)
                                     {
                                       Log.Logger.Trace("User cancelled torneTec Setup.");
                                       PatchInstaller.MainResultError = false;
                                       return mainPatchGuid;
                                     }
 
-                                    showLa = DialogResult.OK;
+                                    lastMinuteInfoResult = DialogResult.OK;
 
                                     // Look for Readme file in patch data
                                     string readmefile = Filesystem.EndWithPathSeperator(patchTempDir.ToString()) + "readme.txt";
@@ -1079,14 +1079,14 @@ namespace torneTec.SetupGen.PatchInstaller
                                     {
                                         if (File.Exists(readmefile))
                                         {
-                                            showLa = ShowLastMinuteInformationDialog(readmefile);
+                                            lastMinuteInfoResult = ShowLastMinuteInformationDialog(readmefile);
                                         }
                                         else if (File.Exists(readmefileRtf))
                                         {
-                                            showLa = ShowLastMinuteInformationDialog(readmefileRtf);
+                                            lastMinuteInfoResult = ShowLastMinuteInformationDialog(readmefileRtf);
                                         }
 
-                                        if (DialogResult.Cancel == showLa)
+                                        if (DialogResult.Cancel == lastMinuteInfoResult)
                                         {
                                             Log.Logger.Trace("User cancelled torneTec Setup.");
                                             PatchInstaller.MainResultError = false;
@@ -1094,13 +1094,13 @@ namespace torneTec.SetupGen.PatchInstaller
                                         }
                                     }
 
-                                    if (DialogResult.Retry == showLa)
+                                    if (DialogResult.Retry == lastMinuteInfoResult)
                                     {
-                                        fOkLast = false;
+                                        lastMinuteInfoConfirmed = false;
                                     }
                                     else
                                     {
-                                        fOkLast = true;
+                                        lastMinuteInfoConfirmed = true;
                                     }
 
                                 }// end while loop
@@ -1275,14 +1275,14 @@ namespace torneTec.SetupGen.PatchInstaller
             // shows the readme again.
             Bootstrapper.UserInterface.Forms.TornetecLastMinuteInfoDialog dialog = new Bootstrapper.UserInterface.Forms.TornetecLastMinuteInfoDialog();
 
-            DialogResult dResult = DialogResult.Cancel;
+            DialogResult dialogResult = DialogResult.Cancel;
             dialog.btnBack.Enabled = true;
             dialog.richTextBoxInfo.Text = readMeFile;
 
-            bool fOk = true;
-            while (fOk)
+            bool showAgain = true;
+            while (showAgain)
             {
-                fOk = false;
+                showAgain = false;
 
                 // With an empty or missing file, the loop runs once without showing anything and
                 // returns Cancel.
@@ -1302,20 +1302,20 @@ namespace torneTec.SetupGen.PatchInstaller
                             dialog.richTextBoxInfo.LoadFile(readmeFile.FullName, RichTextBoxStreamType.PlainText);
                         }
 
-                        dResult = dialog.ShowDialog(UserInterface.BackgroundWindow.backgroundForm);
+                        dialogResult = dialog.ShowDialog(UserInterface.BackgroundWindow.backgroundForm);
 
-                        if (DialogResult.Cancel == dResult)
+                        if (DialogResult.Cancel == dialogResult)
                         {
                             if (DialogResult.No == MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, UserInterface.Forms.Properties.Resources.UIAction_ShowUIDialogWithStdSize_ConfirmInstallCancel_Text, UserInterface.Forms.Properties.Resources.UIAction_ShowUIDialogWithStdSize_ConfirmInstallCancel_Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2))
                             {
-                                fOk = true;
+                                showAgain = true;
                             }
                         }
                     }
                 }
             }
 
-            return dResult;
+            return dialogResult;
         }
 
         /// <summary>
@@ -1328,10 +1328,8 @@ namespace torneTec.SetupGen.PatchInstaller
         {
             // Returns false when the environment could not be set or the file is missing. A
             // non-zero exit code is only logged and still returns true.
-            bool returnStatus = true;
-
             // Set Enviroment arguments from InstallProps
-            returnStatus = SetEvironmentFromPropertyString();
+            bool returnStatus = SetEvironmentFromPropertyString();
 
             if (!(string.IsNullOrEmpty(fileName)) && File.Exists(fileName) && returnStatus != false)
             {
@@ -1378,7 +1376,7 @@ namespace torneTec.SetupGen.PatchInstaller
             // so we read it from ArpMain key and pass as envirnoment variables
             Dictionary<string, string> properties = new Dictionary<string, string>();
             
-            string skipPrefix = "DS_";
+            string variablePrefix = "DS_";
 
             Log.Logger.Trace("PropertiesFromRegistry: \"{0}\"", PropertiesFromRegistry);
 
@@ -1423,24 +1421,23 @@ namespace torneTec.SetupGen.PatchInstaller
 			        // add new DS_Install= and DS_Uninstall properties
 			        if (string.IsNullOrEmpty(Options.ClOptions.Uninstall))
 			        {
-				        properties.Add(skipPrefix + "Install", "1");
+				        properties.Add(variablePrefix + "Install", "1");
 			        }
 			        else
 			        {
-				        properties.Add(skipPrefix + "Uninstall", "1");
+				        properties.Add(variablePrefix + "Uninstall", "1");
 			        }
 
-			        foreach (string pName in existingProperties)
+			        foreach (string propertyName in existingProperties)
                     {
-                        if (!string.IsNullOrEmpty(pName))
+                        if (!string.IsNullOrEmpty(propertyName))
                         {
-                            string pValue = String.Empty;
-                            pValue = Parser.GetPropertyFromString(pName, PropertiesFromRegistry);
+                            string propertyValue = Parser.GetPropertyFromString(propertyName, PropertiesFromRegistry);
                             // Properties that are missing or empty in the stored string are not
                             // set at all, rather than set to an empty value.
-                            if (!string.IsNullOrEmpty(pValue))
+                            if (!string.IsNullOrEmpty(propertyValue))
                             {
-                                properties.Add(skipPrefix + pName, pValue);
+                                properties.Add(variablePrefix + propertyName, propertyValue);
                             }
                         }
                     }
@@ -1485,12 +1482,12 @@ namespace torneTec.SetupGen.PatchInstaller
                 try
                 {
                     // Read property string
-                    RegistryData dRead;
+                    RegistryData registryData;
                     // Only a non-empty REG_SZ value counts. Any other kind, or an empty string,
                     // yields string.Empty with a warning.
-                    if (arpMainEntry.Values.TryGetValue(valueName, out dRead) && dRead.kind == RegistryValueKind.String && dRead.data != null && (string)(dRead.data)!="")
+                    if (arpMainEntry.Values.TryGetValue(valueName, out registryData) && registryData.kind == RegistryValueKind.String && registryData.data != null && (string)(registryData.data)!="")
                     {
-                        valueData = (string)(dRead.data);
+                        valueData = (string)(registryData.data);
                     }
                     else
                     {
@@ -1589,24 +1586,24 @@ namespace torneTec.SetupGen.PatchInstaller
 
             if (File.Exists(xmlFileToValidate) && !(String.IsNullOrEmpty(shemaResource)))
             {
-                XmlReader r = null;
-                XmlReader vr = null;
+                XmlReader schemaReader = null;
+                XmlReader validatingReader = null;
                 try
                 {
                     XmlReaderSettings settings = new XmlReaderSettings();
                     // The schema is loaded from an embedded string resource, not from a file.
-                    r = XmlReader.Create(new System.IO.StringReader(shemaResource));
-                    settings.Schemas.Add(null, r);
+                    schemaReader = XmlReader.Create(new System.IO.StringReader(shemaResource));
+                    settings.Schemas.Add(null, schemaReader);
                     settings.ValidationType = ValidationType.Schema;
-                    vr = XmlReader.Create(xmlFileToValidate, settings);
+                    validatingReader = XmlReader.Create(xmlFileToValidate, settings);
                     XmlDocument document = new XmlDocument();
                     // The reader settings have no event handler, so a schema violation throws
                     // during Load. The catch then turns it into a false result.
-                    document.Load(vr);
+                    document.Load(validatingReader);
                     ValidationEventHandler eventHandler = new ValidationEventHandler(ValidationEventHandler);
                     document.Validate(eventHandler);
-                    r.Close();
-                    vr.Close();
+                    schemaReader.Close();
+                    validatingReader.Close();
                 }
                 catch (Exception ex)
                 {
@@ -1616,8 +1613,8 @@ namespace torneTec.SetupGen.PatchInstaller
                 finally
                 {
                     // Both readers are closed also when Load throws, so the file is not kept open.
-                    if (null != r) r.Close();
-                    if (null != vr) vr.Close();
+                    if (null != schemaReader) schemaReader.Close();
+                    if (null != validatingReader) validatingReader.Close();
                 }
             }
             else
@@ -1736,15 +1733,15 @@ namespace torneTec.SetupGen.PatchInstaller
                         // Test if there is an installation of the product.
                         Log.Logger.Trace("Check, if product \"{0}\" is installed.", mainProductCode.MainProductCode);
                         // The ARP key is looked up by the uppercase product code.
-                        ArpMainEntry allInstances = new ArpMainEntry(mainProductCode.MainProductCode.ToUpper());
-                        if (!allInstances.RegKeyExists)
+                        ArpMainEntry installedProduct = new ArpMainEntry(mainProductCode.MainProductCode.ToUpper());
+                        if (!installedProduct.RegKeyExists)
                         {
                             Log.Logger.Trace("Product \"{0}\" is not installed.", mainProductCode.MainProductCode);
                             continue;
                         }
 
                         // Test if the installed version of the product is within the min/max version defined in the update.
-                        Log.Logger.Trace("Checking version info of installed product \"{0}\".", allInstances.ArpRegistryKeyName);
+                        Log.Logger.Trace("Checking version info of installed product \"{0}\".", installedProduct.ArpRegistryKeyName);
                         MsiVersion minVersion;
                         MsiVersion maxVersion;
                         try
@@ -1759,26 +1756,26 @@ namespace torneTec.SetupGen.PatchInstaller
                             continue;
                         }
 
-                        Log.Logger.Trace("Comparing found version \"{0}\" with minimum required version \"{1}\" and maximum allowed version \"{2}\".", allInstances.Version.ToString(), minVersion.ToString(), maxVersion.ToString());
+                        Log.Logger.Trace("Comparing found version \"{0}\" with minimum required version \"{1}\" and maximum allowed version \"{2}\".", installedProduct.Version.ToString(), minVersion.ToString(), maxVersion.ToString());
                         // Version range is min inclusive, max exclusive.
-                        if (!VersionIsInRange(allInstances.Version, minVersion, maxVersion))
+                        if (!VersionIsInRange(installedProduct.Version, minVersion, maxVersion))
                         {
-                            Log.Logger.Trace("Product \"{0}\" has wrong version number and can not be updated with: \"{1}\".", allInstances.ArpRegistryKeyName, patchDescription.PatchVersion.MainPatchGuid);
+                            Log.Logger.Trace("Product \"{0}\" has wrong version number and can not be updated with: \"{1}\".", installedProduct.ArpRegistryKeyName, patchDescription.PatchVersion.MainPatchGuid);
                             continue;
                         }
 
                         // Inactive instances are skipped silently here, unlike the --install path,
                         // which reports them.
-                        if (!allInstances.IsActiveInstance)
+                        if (!installedProduct.IsActiveInstance)
                         {
-                            Log.Logger.Trace("Product \"{0}\" is inactive set and will be ignored.", allInstances.InstallLocation);
+                            Log.Logger.Trace("Product \"{0}\" is inactive set and will be ignored.", installedProduct.InstallLocation);
                             continue;
                         }
 
-                        Log.Logger.Trace("Product \"{0}\" can be updated with: \"{1}\".", allInstances.ArpRegistryKeyName, patchDescription.PatchVersion.MainPatchGuid);
+                        Log.Logger.Trace("Product \"{0}\" can be updated with: \"{1}\".", installedProduct.ArpRegistryKeyName, patchDescription.PatchVersion.MainPatchGuid);
                         // A product listed in two sub-patches would be added twice and throw; that
                         // exception is caught and logged below.
-                        foundProducts.Add(allInstances, patch);
+                        foundProducts.Add(installedProduct, patch);
 
                     }
                     catch (Exception ex)
@@ -1804,7 +1801,7 @@ namespace torneTec.SetupGen.PatchInstaller
        
             Dictionary<ArpMainEntry, PatchDescriptionPatch> foundInstances = new Dictionary<ArpMainEntry, PatchDescriptionPatch>();
 
-            string nameCheck = string.Empty;
+            string patchArpKeyName = string.Empty;
 
             foreach (PatchDescriptionPatch patch in patchDescription.Patch)
             {
@@ -1813,14 +1810,14 @@ namespace torneTec.SetupGen.PatchInstaller
                     try
                     {
                         // Test if there is an existing patch registry entry
-                        nameCheck = mainProductCode.MainProductCode.ToUpper() + patchDescription.PatchVersion.MainPatchVersion;
-                        Log.Logger.Trace("Check if patch with current version \"{0}\" is installed.", nameCheck);
+                        patchArpKeyName = mainProductCode.MainProductCode.ToUpper() + patchDescription.PatchVersion.MainPatchVersion;
+                        Log.Logger.Trace("Check if patch with current version \"{0}\" is installed.", patchArpKeyName);
 
-                        ArpMainEntry patchRegistryEntry = new ArpMainEntry(nameCheck);
+                        ArpMainEntry patchRegistryEntry = new ArpMainEntry(patchArpKeyName);
 
                         if (!patchRegistryEntry.RegKeyExists)
                         {
-                            Log.Logger.Trace("No Patch with current version found: \"{0}\".", nameCheck);
+                            Log.Logger.Trace("No Patch with current version found: \"{0}\".", patchArpKeyName);
                             continue;
                         }
 
@@ -2100,7 +2097,7 @@ namespace torneTec.SetupGen.PatchInstaller
 
             Log.Logger.Trace("Copying torneTec Setup from the temporary directory \"{0}\" to \"{1}\".", mergedPatchInstallerActualLocation, mergedPatchInstallerTargetLocation);
 
-            DirectoryInfo miTargetDir = new DirectoryInfo(mergedPatchInstallerTargetLocation);
+            DirectoryInfo patchInstallerTargetDir = new DirectoryInfo(mergedPatchInstallerTargetLocation);
 
             // Only visible (non-hotfix) updates copy the installer to Common Files, so it can
             // later serve as the uninstall command. The old copy is deleted first.
@@ -2108,9 +2105,9 @@ namespace torneTec.SetupGen.PatchInstaller
             {
                 try
                 {
-                    if (miTargetDir.Exists)
+                    if (patchInstallerTargetDir.Exists)
                     {
-                        foreach (FileInfo fi in miTargetDir.GetFiles("*.*", SearchOption.TopDirectoryOnly))
+                        foreach (FileInfo fi in patchInstallerTargetDir.GetFiles("*.*", SearchOption.TopDirectoryOnly))
                         {
                             // Read-only files would make the recursive delete fail, so the flag is
                             // cleared first.
@@ -2118,15 +2115,15 @@ namespace torneTec.SetupGen.PatchInstaller
                             fi.Delete();
                         }
 
-                        miTargetDir.Delete(true);
+                        patchInstallerTargetDir.Delete(true);
                         // These pauses let the file system finish the delete and create before the
                         // directory is used.
                         System.Threading.Thread.Sleep(1000);
                     }
-                    miTargetDir.Refresh();
-                    miTargetDir.Create();
+                    patchInstallerTargetDir.Refresh();
+                    patchInstallerTargetDir.Create();
                     System.Threading.Thread.Sleep(1000);
-                    miTargetDir.Refresh();
+                    patchInstallerTargetDir.Refresh();
                 }
                 catch (Exception ex)
                 {
@@ -2218,7 +2215,7 @@ namespace torneTec.SetupGen.PatchInstaller
                 return false;
             }
 
-            bool fOk = true;
+            bool arpEntryCreated = true;
 
             try
             {
@@ -2229,12 +2226,12 @@ namespace torneTec.SetupGen.PatchInstaller
                 {
                     Log.Logger.Error("Could not create the ARP patch entry for patch \"{0}\", product \"{1}\".",
                         patchDescription.PatchVersion.MainPatchGuid.ToUpper(), mainProductToPatch.ArpRegistryKeyName);
-                    fOk = false;
+                    arpEntryCreated = false;
                 }
             }
             catch (Exception ex)
             {
-                fOk = false;
+                arpEntryCreated = false;
                 Log.Logger.Error("Cannot create the ARP patch entry for patch \"{0}\", product \"{1}\". Exception: \"{2}\".",
                     patchDescription.PatchVersion.MainPatchGuid.ToUpper(), mainProductToPatch.ArpRegistryKeyName, ex.Message);
                 Log.Logger.Trace("Stack trace: {0}", Log.FullStackTrace(ex));
@@ -2242,7 +2239,7 @@ namespace torneTec.SetupGen.PatchInstaller
 
             // A failed ARP entry is only reported. The method's result depends on the post-MSI
             // action alone.
-            if (!fOk)
+            if (!arpEntryCreated)
             {
                 if (!Options.ClOptions.NoGui)
                 {
@@ -2254,17 +2251,17 @@ namespace torneTec.SetupGen.PatchInstaller
                         patchDescription.PatchVersion.MainPatchGuid.ToUpper(), mainProductToPatch.ArpRegistryKeyName);
             }
 
-            bool resultPMspA = true;
+            bool postMspActionResult = true;
             // Check and Start Post-MSI Action
             if (!string.IsNullOrEmpty(fileNameOfPostMSIAction) && File.Exists(fileNameOfPostMSIAction))
             {
                 UserInterface.BackgroundWindow.ProgressBarIncrement(1);
                 UserInterface.BackgroundWindow.SetProgressBarActivity(UserInterface.Forms.Properties.Resources.BackgroundWindow_Activity_PostMsiActions);
-                resultPMspA = ExcecutePostMspAction(fileNameOfPostMSIAction);
+                postMspActionResult = ExcecutePostMspAction(fileNameOfPostMSIAction);
             }
 
             // Returns true when no post-MSI batch exists.
-            return resultPMspA;
+            return postMspActionResult;
         }
 
         /// <summary>
@@ -2435,9 +2432,9 @@ namespace torneTec.SetupGen.PatchInstaller
             bool isCommitMode = true;
             List<MsiProductCodePatchGuidPair> mainProductAndPatchCodes = new List<MsiProductCodePatchGuidPair>();
             FileInfo msiFileOnDisk;
-            string keyNameProduct;
-            string productKeyPreName;
-            bool needsRebootPatch,needsRebootB,commitOk;
+            string matchingProductCode;
+            string patchProductCode;
+            bool needsRebootPatch,transactionNeedsReboot,commitOk;
 
             // BeginTransaction
             try
@@ -2455,32 +2452,32 @@ namespace torneTec.SetupGen.PatchInstaller
 
                     Log.Logger.Trace("Check if MSI patch \"{0}\" (\"{1}\") must be installed.", msiPatch.PatchGuid, msiFileOnDisk.FullName);
 
-                    keyNameProduct = null;
+                    matchingProductCode = null;
                     // The first installed MSI product code that the MSP lists is the target. Later
                     // matches are ignored.
                     foreach (string productCode in mainProductToPatch.InstalledMsiProductCodes)
                     {
                         foreach (PatchDescriptionPatchFilesMsiPatchFileProductCode msiPatchProductCode in msiPatch.ProductCode)
                         {
-                            productKeyPreName = msiPatchProductCode.ProductCode.ToUpper();
-                            if (productCode.Equals(productKeyPreName))
+                            patchProductCode = msiPatchProductCode.ProductCode.ToUpper();
+                            if (productCode.Equals(patchProductCode))
                             {
                                 Log.Logger.Trace("The MSI product \"{0}\" is installed for main product \"{1}\".", productCode, mainProductToPatch.ArpRegistryKeyName);
-                                keyNameProduct = productKeyPreName;
+                                matchingProductCode = patchProductCode;
                                 break;
                             }
                         }
-                        if (keyNameProduct != null)
+                        if (matchingProductCode != null)
                             break;
                     }
-                    if (keyNameProduct == null)
+                    if (matchingProductCode == null)
                     {
                         Log.Logger.Error("Patch for main product \"{0}\": could not find matching installed MSI product code for the product codes of the patch.", mainProductToPatch.ArpRegistryKeyName);
                         isCommitMode = false;
                         break;
                     }
 
-                    Log.Logger.Trace("Installing MSI patch \"{0}\" for MSI product \"{1}\".", msiFileOnDisk.FullName, keyNameProduct);
+                    Log.Logger.Trace("Installing MSI patch \"{0}\" for MSI product \"{1}\".", msiFileOnDisk.FullName, matchingProductCode);
 
                     // Without stored InstallProperties the MSP is not applied, because those
                     // properties are passed to MSI with it.
@@ -2492,7 +2489,7 @@ namespace torneTec.SetupGen.PatchInstaller
                         break;
                     }
 
-                    status = Msi.InstallPatch(msiFileOnDisk, keyNameProduct, PropertiesFromRegistry, out needsRebootPatch);
+                    status = Msi.InstallPatch(msiFileOnDisk, matchingProductCode, PropertiesFromRegistry, out needsRebootPatch);
                     if (needsRebootPatch)
                     {
                         Log.Logger.Trace("MSI returns: reboot needed.");
@@ -2509,7 +2506,7 @@ namespace torneTec.SetupGen.PatchInstaller
                     }
                     // These pairs are stored in the ARP entry and are the only source Uninstall
                     // uses to remove the MSPs.
-                    mainProductAndPatchCodes.Add(new MsiProductCodePatchGuidPair(keyNameProduct, msiPatch.PatchGuid));
+                    mainProductAndPatchCodes.Add(new MsiProductCodePatchGuidPair(matchingProductCode, msiPatch.PatchGuid));
                 }//end for loop
             }
             catch (Exception ex)
@@ -2523,12 +2520,12 @@ namespace torneTec.SetupGen.PatchInstaller
                 Log.Logger.Trace("Ending transaction: \"{0}\".", isCommitMode ? "commit" : "rollback");
                 // Commits when every MSP succeeded and rolls back otherwise. The result counts
                 // only when the commit itself also returned 0.
-                status = Msi.EndTransaction(isCommitMode, out needsRebootB);
-                if (needsRebootB)
+                status = Msi.EndTransaction(isCommitMode, out transactionNeedsReboot);
+                if (transactionNeedsReboot)
                 {
                     Log.Logger.Trace("MSI returns: reboot needed.");
                 }
-                PatchInstaller.MainResultRebootNeeded |= needsRebootB;
+                PatchInstaller.MainResultRebootNeeded |= transactionNeedsReboot;
                 if (status == 0)
                 {
                     commitOk = true;
@@ -2711,8 +2708,7 @@ namespace torneTec.SetupGen.PatchInstaller
             // nothing is removed.
             if (patchToDelete.TornetecCreated != null)
             {   
-                bool resultMsiOpe;
-                resultMsiOpe = false;
+                bool patchesRemoved = false;
 
                 UserInterface.BackgroundWindow.SetProgressBarActivity(UserInterface.Forms.Properties.Resources.BackgroundWindow_Activity_WaitMSI);
                 Helpers.Logging.Log.Logger.Trace(UserInterface.Forms.Properties.Resources.BackgroundWindow_Activity_WaitMSI);
@@ -2725,19 +2721,19 @@ namespace torneTec.SetupGen.PatchInstaller
                     // Extract the guids from the entry
                     IList<MsiProductCodePatchGuidPair> codeGuidPairs = MsiProductCodePatchGuidPair.GetListFromString(patchToDelete.TornetecCreated);
 
-                    resultMsiOpe = UninstallPatches(codeGuidPairs);
+                    patchesRemoved = UninstallPatches(codeGuidPairs);
                 }
                 catch (Exception)
                 {
                     Console.WriteLine("UninstallPatches failed.");
                     Log.Logger.Fatal("UninstallPatches failed. Will not remove the ARP patch entry \"{0}\".",
                         patchToDelete.ArpRegistryKeyName);
-                    resultMsiOpe = false;
+                    patchesRemoved = false;
                 }
 
                 // The ARP entry is removed only after all MSPs were removed. A failure removing it
                 // is logged but does not fail the uninstall.
-                if (resultMsiOpe)
+                if (patchesRemoved)
                 {
                     try
                     {
@@ -2763,7 +2759,7 @@ namespace torneTec.SetupGen.PatchInstaller
                 return false;
             }
 
-            bool returnStat = true;
+            bool postMspActionResult = true;
 
             // Get an info of existence of an post-msi-action
             string postMspActionLocation = Filesystem.EndWithPathSeperator(Application.StartupPath) + "CustomInstall.bat";
@@ -2772,10 +2768,10 @@ namespace torneTec.SetupGen.PatchInstaller
                 UserInterface.BackgroundWindow.ProgressBarIncrement(1);
                 UserInterface.BackgroundWindow.SetProgressBarActivity(UserInterface.Forms.Properties.Resources.BackgroundWindow_Activity_PostMsiActions);
 
-                returnStat = ExcecutePostMspAction(postMspActionLocation);
+                postMspActionResult = ExcecutePostMspAction(postMspActionLocation);
             }
 
-            return returnStat;
+            return postMspActionResult;
         }
 
         /// <summary>
@@ -2816,22 +2812,22 @@ namespace torneTec.SetupGen.PatchInstaller
 
             // True means all removals succeeded. The value is passed to EndTransaction as the
             // commit flag, so one failure rolls back every removal.
-            bool bRollback = true;
-            bool endTranOk = false;
+            bool isCommitMode = true;
+            bool endTransactionOk = false;
 
             try
             {
-                foreach (MsiProductCodePatchGuidPair it in msiPatchCodes)
+                foreach (MsiProductCodePatchGuidPair productCodePatchGuidPair in msiPatchCodes)
                 {
                     // Finally remove the msp patch
-                    bool needsRebootA;
-                    status = Msi.UninstallPatch(it.PatchGuid, it.ProductCode, out needsRebootA);
-                    PatchInstaller.MainResultRebootNeeded |= needsRebootA;
+                    bool patchNeedsReboot;
+                    status = Msi.UninstallPatch(productCodePatchGuidPair.PatchGuid, productCodePatchGuidPair.ProductCode, out patchNeedsReboot);
+                    PatchInstaller.MainResultRebootNeeded |= patchNeedsReboot;
                     if (status != 0)
                     {
                         Log.Logger.Error("Error removing MSI patch \"{0}\" from product \"{1}\". The returned error was: {2} (0x{2:x8})",
-                            it.PatchGuid, it.ProductCode, status);
-                        bRollback = false;
+                            productCodePatchGuidPair.PatchGuid, productCodePatchGuidPair.ProductCode, status);
+                        isCommitMode = false;
                         break;
                     }
                 }
@@ -2840,24 +2836,24 @@ namespace torneTec.SetupGen.PatchInstaller
             {
                 Log.Logger.Error("Exception occurred uninstalling the MSI patches: {0}", ex.Message);
                 Log.Logger.Trace("Stack trace: {0}", Log.FullStackTrace(ex));
-                bRollback = false;
+                isCommitMode = false;
             }
             finally
             {
-                bool needsRebootB;
-                uint endTran = Msi.EndTransaction(bRollback, out needsRebootB);
-                PatchInstaller.MainResultRebootNeeded |= needsRebootB;
-                if (endTran != 0)
+                bool transactionNeedsReboot;
+                uint endTransactionStatus = Msi.EndTransaction(isCommitMode, out transactionNeedsReboot);
+                PatchInstaller.MainResultRebootNeeded |= transactionNeedsReboot;
+                if (endTransactionStatus != 0)
                 {
-                    endTranOk = false;
-                    Log.Logger.Error("Error executing MsiEndTransaction({0}). The returned error was: {1} (0x{1:x8})", bRollback, endTran);
+                    endTransactionOk = false;
+                    Log.Logger.Error("Error executing MsiEndTransaction({0}). The returned error was: {1} (0x{1:x8})", isCommitMode, endTransactionStatus);
                 }
                 else
                 {
-                    endTranOk = true;
+                    endTransactionOk = true;
                 }
             }
-            return bRollback && endTranOk;
+            return isCommitMode && endTransactionOk;
         }
 
         /// <summary>
@@ -2931,7 +2927,7 @@ namespace torneTec.SetupGen.PatchInstaller
             // Save state for rebooting
             RebootRequired.SetIsPrevRebootRequired();
 
-            DialogResult dr = DialogResult.OK;
+            DialogResult rebootDialogResult = DialogResult.OK;
 
             if (!Options.ClOptions.NoReboot)
             {
@@ -2945,12 +2941,12 @@ namespace torneTec.SetupGen.PatchInstaller
                     Console.WriteLine("------------------!!! Important message begin: !!!------------------");
                     Console.WriteLine("WARN: torneTec Setup will ignore required reboots before or after installing torneTec products.");
                     Console.WriteLine("------------------!!! Important message end. !!!--------------------");
-                    dr = DialogResult.Cancel;
+                    rebootDialogResult = DialogResult.Cancel;
                 }
                 else
                 {
                     Log.Logger.Trace("Asking user for reboot the system.");
-                    dr = UserInterface.MessageBoxes.AskForReboot(DoInstall);
+                    rebootDialogResult = UserInterface.MessageBoxes.AskForReboot(DoInstall);
                 }
             }
             // --noreboot always declines, with or without a GUI, whatever was decided above.
@@ -2966,7 +2962,7 @@ namespace torneTec.SetupGen.PatchInstaller
                     Console.WriteLine("------------------!!! Important message begin: !!!------------------");
                     Console.WriteLine("WARN: torneTec Setup will ignore required reboots before or after installing torneTec products.");
                     Console.WriteLine("------------------!!! Important message end. !!!--------------------");
-                    dr = DialogResult.Cancel;
+                    rebootDialogResult = DialogResult.Cancel;
                 }
                 else
                 {
@@ -2979,11 +2975,11 @@ namespace torneTec.SetupGen.PatchInstaller
                     Console.WriteLine("Your computer needs to be restarted. Reboot your sysem before continuing.");
                     Console.WriteLine("---------------!!! Important message end. !!!--------------------");
                 }
-                dr = DialogResult.Cancel;
+                rebootDialogResult = DialogResult.Cancel;
             }
 
 
-            if (DialogResult.OK == dr)
+            if (DialogResult.OK == rebootDialogResult)
             {
                 try
                 {
@@ -3013,28 +3009,28 @@ namespace torneTec.SetupGen.PatchInstaller
         {
             using (SelectProductInstancesToPatchDialog dlg = new SelectProductInstancesToPatchDialog(patchDescription, mainProductsToPatch))
             {
-                bool fOk = true;
-                while (fOk)
+                bool showAgain = true;
+                while (showAgain)
                 {
-                    DialogResult dr = dlg.ShowDialog(UserInterface.BackgroundWindow.backgroundForm);
-                    fOk = false;
-                    if (DialogResult.OK == dr)
+                    DialogResult dialogResult = dlg.ShowDialog(UserInterface.BackgroundWindow.backgroundForm);
+                    showAgain = false;
+                    if (DialogResult.OK == dialogResult)
                     {
                         // The user made a selection.
                         Dictionary<ArpMainEntry, PatchDescriptionPatch> selectedProductsToUpdate = new Dictionary<ArpMainEntry, PatchDescriptionPatch>();
                         // Items carry the original product-to-sub-patch pairs, so the selection is
                         // rebuilt from the checked items only.
-                        foreach (DevExpress.XtraEditors.Controls.CheckedListBoxItem it in dlg.dxtclbInstanceList.Items)
+                        foreach (DevExpress.XtraEditors.Controls.CheckedListBoxItem item in dlg.dxtclbInstanceList.Items)
                         {
-                            if (CheckState.Checked == it.CheckState)
+                            if (CheckState.Checked == item.CheckState)
                             {
-                                object val = it.Value;
+                                object val = item.Value;
                                 if (!(val is KeyValuePair<ArpMainEntry, PatchDescriptionPatch>))
                                 {
                                     Log.Logger.Fatal("Expected a KeyValuePair<ArpMainEntry, PatchDescriptionPatch> value, but got a \"{0}\" value.", val.GetType());
                                     throw new InvalidOperationException("Wrong type");
                                 }
-                                KeyValuePair<ArpMainEntry, PatchDescriptionPatch> kvp = (KeyValuePair<ArpMainEntry, PatchDescriptionPatch>)it.Value;
+                                KeyValuePair<ArpMainEntry, PatchDescriptionPatch> kvp = (KeyValuePair<ArpMainEntry, PatchDescriptionPatch>)item.Value;
                                 selectedProductsToUpdate.Add(kvp.Key, kvp.Value);
                             }
                         }
@@ -3043,31 +3039,31 @@ namespace torneTec.SetupGen.PatchInstaller
                             // The users seleceted OK but no product or patch.
                             if (Options.ClOptions.NoGui)
                             {
-                                // Without a GUI, the continue ends the loop because fOk is false,
+                                // Without a GUI, the continue ends the loop because showAgain is false,
                                 // and the method returns null, which the caller treats like
                                 // cancel.
                                 continue;
                             }
                             else if (DialogResult.No == UserInterface.MessageBoxes.NoProductSelected())
                             {
-                                fOk = true;
+                                showAgain = true;
                                 continue;
                             }
                             else
                             {
-                                fOk = false;
+                                showAgain = false;
                                 return selectedProductsToUpdate;
                             }
                         }
                         return selectedProductsToUpdate;
                     }
-                    else if (DialogResult.Cancel == dr)
+                    else if (DialogResult.Cancel == dialogResult)
                     {
 
                         // Cancel needs a confirmation. "No" returns to the selection dialog.
                         if (DialogResult.No == MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, UserInterface.Forms.Properties.Resources.UIAction_ShowUIDialogWithStdSize_ConfirmInstallCancel_Text, UserInterface.Forms.Properties.Resources.UIAction_ShowUIDialogWithStdSize_ConfirmInstallCancel_Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2))
                         {
-                            fOk = true;
+                            showAgain = true;
                             continue;
                         }
                         else
@@ -3092,28 +3088,28 @@ namespace torneTec.SetupGen.PatchInstaller
         internal static DialogResult ShowPatchInstallerWelcomeDialog()
         {
             TornetecWelcomeDialog dialog = new TornetecWelcomeDialog();
-            DialogResult dResult = DialogResult.Cancel;
+            DialogResult dialogResult = DialogResult.Cancel;
 
             dialog.btnBack.Enabled = false;
             dialog.lblWelcomeText.Text = UserInterface.Forms.Properties.Resources.ShowTornetecWelcomeDialog_lblWelcomeText;
 
-            bool fOk = true;
-            while (fOk)
+            bool showAgain = true;
+            while (showAgain)
             {
-                fOk = false;
-                dResult = dialog.ShowDialog(UserInterface.BackgroundWindow.backgroundForm);
+                showAgain = false;
+                dialogResult = dialog.ShowDialog(UserInterface.BackgroundWindow.backgroundForm);
 
-                if (DialogResult.Cancel == dResult)
+                if (DialogResult.Cancel == dialogResult)
                 {
                     // Cancel returns only after the user confirms it. "No" shows the welcome
                     // dialog again.
                     if (DialogResult.No == MessageBox.Show(UserInterface.BackgroundWindow.backgroundForm, UserInterface.Forms.Properties.Resources.UIAction_ShowUIDialogWithStdSize_ConfirmInstallCancel_Text, UserInterface.Forms.Properties.Resources.UIAction_ShowUIDialogWithStdSize_ConfirmInstallCancel_Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2))
                     {
-                        fOk = true;
+                        showAgain = true;
                     }
                 }
             }
-            return dResult;
+            return dialogResult;
         }
 
         /// <summary>
@@ -3139,25 +3135,25 @@ namespace torneTec.SetupGen.PatchInstaller
             
             // Each forbidden entry is looked up by the ARP key formed from its uppercase main
             // product code plus its patch version.
-            foreach (PatchDescriptionForbiddenExclusive patchDescrForbidd in patchDescr.Forbidden)
+            foreach (PatchDescriptionForbiddenExclusive forbiddenPatch in patchDescr.Forbidden)
             {
                 try
                 {
-                    string MainProductCodeFromFile = patchDescrForbidd.MainProductCode.ToUpper();
-                    string MainPatchVersionFromFile = patchDescrForbidd.MainPatchVersion;
-                    string DisplayNameFromFile = patchDescrForbidd.DisplayName;
+                    string MainProductCodeFromFile = forbiddenPatch.MainProductCode.ToUpper();
+                    string MainPatchVersionFromFile = forbiddenPatch.MainPatchVersion;
+                    string DisplayNameFromFile = forbiddenPatch.DisplayName;
 
                     countNumberOfForbiddens++;
 
                     // Test if there is an existing forbidden patch
-                    string nameCheck = MainProductCodeFromFile + MainPatchVersionFromFile;
-                    Log.Logger.Trace("Check if forbidden update with current version \"{0}\" is installed.", nameCheck);
+                    string forbiddenPatchArpKeyName = MainProductCodeFromFile + MainPatchVersionFromFile;
+                    Log.Logger.Trace("Check if forbidden update with current version \"{0}\" is installed.", forbiddenPatchArpKeyName);
 
-                    ArpMainEntry doCheck = new ArpMainEntry(nameCheck);
+                    ArpMainEntry forbiddenPatchEntry = new ArpMainEntry(forbiddenPatchArpKeyName);
 
-                    if (!doCheck.RegKeyExists)
+                    if (!forbiddenPatchEntry.RegKeyExists)
                     {
-                        Log.Logger.Trace("OK - no forbidden update with current version found: \"{0}\".", nameCheck);
+                        Log.Logger.Trace("OK - no forbidden update with current version found: \"{0}\".", forbiddenPatchArpKeyName);
                         continue;
                     }
                     else
@@ -3208,7 +3204,7 @@ namespace torneTec.SetupGen.PatchInstaller
             Log.Logger.Trace("Input path string   : \"{0}\"", configPath);
             string retPath = string.Empty;
 
-            string sPattern = String.Empty;
+            string keyword = String.Empty;
             char startPropertyChar = '[';
             char endPropertyChar = ']';
 
@@ -3220,24 +3216,24 @@ namespace torneTec.SetupGen.PatchInstaller
                 int firstPos = configPath.IndexOf(startPropertyChar);
                 int lastPos = configPath.IndexOf(endPropertyChar);
                 // The length includes both brackets: '[' at 0 and ']' at 12 give 13 characters.
-                int posi = lastPos - firstPos + (startPropertyChar.ToString().Length);
-                string fullPropStr = configPath.Substring(firstPos, posi);
+                int keywordLength = lastPos - firstPos + (startPropertyChar.ToString().Length);
+                string fullPropStr = configPath.Substring(firstPos, keywordLength);
                 Log.Logger.Trace("Found Property Keword to replace: \"{0}\"", fullPropStr);
                 // get substring of property trim brackets
                 char[] startAndEnd = { startPropertyChar, endPropertyChar };
                 string cleanPropertyName = fullPropStr.Trim(startAndEnd);
                 Log.Logger.Trace("cleanPropertyName is: \"{0}\"", cleanPropertyName);
                 // get property string
-                string subPropStr1 = Parser.GetPropertyFromString(cleanPropertyName, strWithProperties);
+                string propertyValue = Parser.GetPropertyFromString(cleanPropertyName, strWithProperties);
 
                 // Get pattern with brackets
-                sPattern = startPropertyChar.ToString() + cleanPropertyName + endPropertyChar.ToString();
+                keyword = startPropertyChar.ToString() + cleanPropertyName + endPropertyChar.ToString();
 
                 // ensure slash at the end
-                subPropStr1 = Filesystem.EndWithPathSeperator(subPropStr1);
+                propertyValue = Filesystem.EndWithPathSeperator(propertyValue);
 
                 // ReplacePropertyVariables
-                retPath = configPath.Replace(sPattern, subPropStr1);
+                retPath = configPath.Replace(keyword, propertyValue);
             }
             Log.Logger.Trace("Modified path string: \"{0}\"", retPath);
             return retPath;
@@ -3337,8 +3333,8 @@ namespace torneTec.SetupGen.PatchInstaller
             string targetLogDir = String.Empty;
 
             // find logdir
-            string srcMiDir = Filesystem.EndWithPathSeperator(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-            targetLogDir = Filesystem.EndWithPathSeperator(srcMiDir) + "torneTec\\" + cleanMainPatchGuid.ToUpper() + @"\torneTecInstaller";
+            string commonAppDataDir = Filesystem.EndWithPathSeperator(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+            targetLogDir = Filesystem.EndWithPathSeperator(commonAppDataDir) + "torneTec\\" + cleanMainPatchGuid.ToUpper() + @"\torneTecInstaller";
 
             return (targetLogDir);
         }
@@ -3368,43 +3364,43 @@ namespace torneTec.SetupGen.PatchInstaller
                 XmlReader readerGui = XmlReader.Create(new System.IO.StringReader(UserInterface.Forms.Properties.Resources.ExecutableList));
                 // The embedded ExecutableList resource holds Executable elements whose Kind is
                 // "GUI" or "GUIless" and whose Name is a process name without extension.
-                var exeList = from c in
+                var guiExeList = from c in
                                   XElement.Load(readerGui).Elements("Executable")
                               where (c.Attribute("Kind").Value == "GUI")
                               select c;
                 readerGui.Close();
-                foreach (var entry in exeList)
+                foreach (var entry in guiExeList)
                 {
                     listGuiProcesses.Add(entry.Attribute("Name").Value);
                 }
 
                 // search for running processes
-                foreach (string pr in new List<string>(listGuiProcesses))
+                foreach (string processName in new List<string>(listGuiProcesses))
                 {
                     // Names that are not running are removed, so the list ends up holding only
                     // running processes.
-                    Process[] candidates = Process.GetProcessesByName(pr);
+                    Process[] candidates = Process.GetProcessesByName(processName);
                     if (candidates.Length == 0)
                     {
-                        listGuiProcesses.Remove(pr);
+                        listGuiProcesses.Remove(processName);
                     }
                     else
                     {
-                        Log.Logger.Info("   GUI process: \"{0}\" is still running - must be closed.", pr);
+                        Log.Logger.Info("   GUI process: \"{0}\" is still running - must be closed.", processName);
                     }
                 }
 
                 // handling GUI-less Processes and all GUI Processes
                 Log.Logger.Trace("Reading GUIless list.");
 
-                XmlReader Readerlessgui = XmlReader.Create(new System.IO.StringReader(UserInterface.Forms.Properties.Resources.ExecutableList));
-                var exeListgui = from c in XElement.Load(Readerlessgui).Elements("Executable")
+                XmlReader readerGuiless = XmlReader.Create(new System.IO.StringReader(UserInterface.Forms.Properties.Resources.ExecutableList));
+                var guilessExeList = from c in XElement.Load(readerGuiless).Elements("Executable")
                                  where (c.Attribute("Kind").Value == "GUIless")
                                  select c;
 
-                Readerlessgui.Close();
+                readerGuiless.Close();
 
-                foreach (var entry in exeListgui)
+                foreach (var entry in guilessExeList)
                 {
                     listGuiLessProcesses.Add(entry.Attribute("Name").Value);
                 }
@@ -3415,16 +3411,16 @@ namespace torneTec.SetupGen.PatchInstaller
                 if (listGuiProcesses.Count == 0)
                 {
                     // search for running processes
-                    foreach (string pr in new List<string>(listGuiLessProcesses))
+                    foreach (string processName in new List<string>(listGuiLessProcesses))
                     {
-                        Process[] candidates = Process.GetProcessesByName(pr);
+                        Process[] candidates = Process.GetProcessesByName(processName);
                         if (candidates.Length == 0)
                         {
-                            listGuiLessProcesses.Remove(pr);
+                            listGuiLessProcesses.Remove(processName);
                         }
                         else
                         {
-                            Log.Logger.Info("   GUI less process: \"{0}\" is still running - must be terminated.", pr);
+                            Log.Logger.Info("   GUI less process: \"{0}\" is still running - must be terminated.", processName);
                         }
                     }
                 }
@@ -3448,22 +3444,21 @@ namespace torneTec.SetupGen.PatchInstaller
         {
 
             // delete xml,bat,msi files due to setup is based on running msp file
-            string mpsPath = Application.StartupPath;
+            string startupPath = Application.StartupPath;
 
             // The XML, MSP and batch files next to the executable go first, so the removal does
             // not depend on the batch succeeding.
-            Filesystem.DeleteFilesByExtensionName(mpsPath, "*.xml");
-            Filesystem.DeleteFilesByExtensionName(mpsPath, "*.msp");
-            Filesystem.DeleteFilesByExtensionName(mpsPath, "*.bat");
+            Filesystem.DeleteFilesByExtensionName(startupPath, "*.xml");
+            Filesystem.DeleteFilesByExtensionName(startupPath, "*.msp");
+            Filesystem.DeleteFilesByExtensionName(startupPath, "*.bat");
 
             string installerPath = System.Windows.Forms.Application.StartupPath;
-            string torneTecSetupPath = Application.ExecutablePath;
 
-            DirectoryInfo di2 = new DirectoryInfo(installerPath);
-            DirectoryInfo diPmsp = di2.Parent;
-            DirectoryInfo diTempPath = diPmsp.Parent;
+            DirectoryInfo installerDirectory = new DirectoryInfo(installerPath);
+            DirectoryInfo patchDirectory = installerDirectory.Parent;
+            DirectoryInfo setupDirectory = patchDirectory.Parent;
 
-            string batFilePath = diTempPath.FullName + "\\MergedPatchInstaller.bat";
+            string batFilePath = setupDirectory.FullName + "\\MergedPatchInstaller.bat";
 
             if (File.Exists(batFilePath))
             {
@@ -3479,7 +3474,7 @@ namespace torneTec.SetupGen.PatchInstaller
                 sw.WriteLine(@"ping -n 6 127.0.0.1 > nul");
                 // This removes the parent of the startup directory, not only the startup directory
                 // itself.
-                sw.WriteLine(@"rd /S /Q """ + diPmsp.FullName + @"""");
+                sw.WriteLine(@"rd /S /Q """ + patchDirectory.FullName + @"""");
                 // The batch file lives outside the removed tree, so it deletes itself as its last
                 // step.
                 sw.WriteLine(@"del /F """ + batFilePath + @"""");
