@@ -79,7 +79,7 @@ namespace torneTec.SetupGen.PatchInstaller.torneTecPatch
                     Byte[] buffer = new Byte[131072 + Constants.PatchArchiveSelfExtractingArchivePrefix.Length];
 
                     Int64 globalRead = 0;
-                    Int64 blockRead = (Int64)fileStream.Read(buffer, 0, buffer.Length);
+                    Int64 blockRead = fileStream.Read(buffer, 0, buffer.Length);
 
                     while (0 != blockRead)
                     {
@@ -99,7 +99,7 @@ namespace torneTec.SetupGen.PatchInstaller.torneTecPatch
                             {
                                 // byteOffset points just past the separator. Example: a prefix of
                                 // length 8 found at file position 1000 gives 1008.
-                                byteOffset = globalRead + blockOffs + (Int64)Constants.PatchArchiveSelfExtractingArchivePrefix.Length;
+                                byteOffset = globalRead + blockOffs + Constants.PatchArchiveSelfExtractingArchivePrefix.Length;
                                 break;
                             }
                         }
@@ -124,7 +124,7 @@ namespace torneTec.SetupGen.PatchInstaller.torneTecPatch
                             break;
                         }
 
-                        blockRead += (Int64)(Constants.PatchArchiveSelfExtractingArchivePrefix.Length - 1);
+                        blockRead += Constants.PatchArchiveSelfExtractingArchivePrefix.Length - 1;
                     }
                 }
 

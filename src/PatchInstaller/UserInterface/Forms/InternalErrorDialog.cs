@@ -221,14 +221,14 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface.Forms
             {
                 if (null != BackgroundWindow.backgroundForm && BackgroundWindow.backgroundForm.IsHandleCreated)
                 {
-                    DialogResult result = (DialogResult)BackgroundWindow.backgroundForm.Invoke
+                    BackgroundWindow.backgroundForm.Invoke
                         (new AsyncShowInternalErrorDialogDelegate(AsyncShowInternalErrorDialog),
                          new object[] { shortErrorMsg, longErrorMsg }
                         );
                 }
                 else
                 {
-                    DialogResult result = AsyncShowInternalErrorDialog(shortErrorMsg, longErrorMsg);
+                    AsyncShowInternalErrorDialog(shortErrorMsg, longErrorMsg);
                 }
 
                 PatchInstaller.MainResultErrorReported = true;
@@ -247,31 +247,31 @@ namespace torneTec.SetupGen.PatchInstaller.UserInterface.Forms
             // From MSDN: To ensure the resources are freed when using a modal form, 
             //            the application must call form.Dispose on the form object returned from ShowDialog.
             //  -> Call Dispose by calling the using() method.
-            using (InternalErrorDialog fm = new InternalErrorDialog())
+            using (InternalErrorDialog dialog = new InternalErrorDialog())
             {
-                fm.lblShortError.Text = shortErrorMsg;
-                fm.lblLongError.Text = longErrorMsg;
+                dialog.lblShortError.Text = shortErrorMsg;
+                dialog.lblLongError.Text = longErrorMsg;
 
                 // With no log file name, both the header and the path label are hidden, not left
                 // empty.
                 if (null != Log.LogFileName && 0 < Log.LogFileName.Length)
                 {
-                    fm.lblLogfileLocation.Text = Log.LogFileName;
+                    dialog.lblLogfileLocation.Text = Log.LogFileName;
                 }
                 else
                 {
-                    fm.lblLogfileLocationHeader.Visible = false;
-                    fm.lblLogfileLocation.Visible = false;
+                    dialog.lblLogfileLocationHeader.Visible = false;
+                    dialog.lblLogfileLocation.Visible = false;
                 }
 
                 // The owner is set only once the background form has been created. ShowDialog
                 // still receives the form, which may be null.
                 if (null != BackgroundWindow.backgroundForm && true == BackgroundWindow.backgroundForm.Created)
                 {
-                    fm.Owner = BackgroundWindow.backgroundForm;
+                    dialog.Owner = BackgroundWindow.backgroundForm;
                 }
 
-                result = fm.ShowDialog(BackgroundWindow.backgroundForm);
+                result = dialog.ShowDialog(BackgroundWindow.backgroundForm);
             }
 
             return result;
