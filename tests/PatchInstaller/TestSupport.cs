@@ -137,17 +137,27 @@ namespace torneTec.SetupGen.Tests.PatchInstaller
 
         private static string Answer(string formTypeName, Func<Form, string> answer)
         {
-            // A form that never comes fails the test instead of hanging the run.
+            // A form that never comes fails the test instead of hanging the run. A form whose
+            // controls are not ready yet (Mono may throw while they are still being laid out) is
+            // answered again.
+            Exception notReady = null;
             for (DateTime giveUp = DateTime.Now.AddMinutes(2); DateTime.Now < giveUp; )
             {
                 Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == formTypeName && f.Visible && !f.Disposing);
                 if (null != form)
                 {
-                    return (string)form.Invoke(new Func<string>(() => answer(form)));
+                    try
+                    {
+                        return (string)form.Invoke(new Func<string>(() => answer(form)));
+                    }
+                    catch (Exception ex)
+                    {
+                        notReady = ex;
+                    }
                 }
                 Thread.Sleep(50);
             }
-            throw new TimeoutException(formTypeName + " was not shown.");
+            throw new TimeoutException(formTypeName + " was not shown.", notReady);
         }
     }
 }
