@@ -6,6 +6,10 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
+// The test classes run one after the other: libgsf, under libmsi, registers its GObject types
+// without a lock, so two threads opening their first MSI file at once can crash the process.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace torneTec.SetupGen.Tests.PatchInstaller
 {
     /// <summary>
