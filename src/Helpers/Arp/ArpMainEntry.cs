@@ -272,16 +272,14 @@ namespace torneTec.SetupGen.Helpers.Arp
                                     break;
                                 }
                             }
+                            subkey.Close();
+                            subkey = null;
                             if (!tornetecCreatedFound)
                             {
                                 Logging.Log.Logger.Warn("Will not delete ARP registry key \"{0}\", because it is not created by the bootstrapper", ArpRegistryKeyName);
-                                subkey.Close();
-                                subkey = null;
                             }
                             else
                             {
-                                subkey.Close();
-                                subkey = null;
                                 Logging.Log.Logger.Trace("Delete registry SubKeyTree {0}\\{1}.", "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", ArpRegistryKeyName);
                                 key.DeleteSubKeyTree(key_string);
 
