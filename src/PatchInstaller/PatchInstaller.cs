@@ -1602,8 +1602,6 @@ namespace torneTec.SetupGen.PatchInstaller
                     document.Load(validatingReader);
                     ValidationEventHandler eventHandler = new ValidationEventHandler(ValidationEventHandler);
                     document.Validate(eventHandler);
-                    schemaReader.Close();
-                    validatingReader.Close();
                 }
                 catch (Exception ex)
                 {
@@ -1612,7 +1610,7 @@ namespace torneTec.SetupGen.PatchInstaller
                 }
                 finally
                 {
-                    // Both readers are closed also when Load throws, so the file is not kept open.
+                    // Both readers are closed here only, also when Load throws, so the file is not kept open.
                     if (null != schemaReader) schemaReader.Close();
                     if (null != validatingReader) validatingReader.Close();
                 }
