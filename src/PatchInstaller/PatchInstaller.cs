@@ -3450,9 +3450,7 @@ namespace torneTec.SetupGen.PatchInstaller
             Filesystem.DeleteFilesByExtensionName(startupPath, "*.msp");
             Filesystem.DeleteFilesByExtensionName(startupPath, "*.bat");
 
-            string installerPath = System.Windows.Forms.Application.StartupPath;
-
-            DirectoryInfo installerDirectory = new DirectoryInfo(installerPath);
+            DirectoryInfo installerDirectory = new DirectoryInfo(startupPath);
             DirectoryInfo patchDirectory = installerDirectory.Parent;
             DirectoryInfo setupDirectory = patchDirectory.Parent;
 
